@@ -401,8 +401,8 @@ sealed class DecodedLogWriter : IDisposable {
         if (entry.Kind == "event" && entry.Code == 164 && Long(entry, "3", out var revealedVictim) && revealedVictim > 0) {
             var revealed = reveals.FirstOrDefault(reveal => reveal.Role == "killer");
             writer.WriteLine(JsonSerializer.Serialize(new {
-                type = "combat_death", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs, targetId = revealedVictim,
-                targetName = revealed?.PlayerName ?? players.GetValueOrDefault(revealedVictim), killerId = revealed?.RelatedEntityId ?? Long(entry.P, "2"),
+                type = "combat_death", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs, entityId = revealedVictim,
+                targetName = revealed?.PlayerName ?? players.GetValueOrDefault(revealedVictim), casterId = revealed?.RelatedEntityId ?? Long(entry.P, "2"),
                 observationSource = "photon-death-completion", eventName = "photon-event164"
             }, json));
             Interlocked.Increment(ref events);
@@ -436,7 +436,7 @@ sealed class DecodedLogWriter : IDisposable {
     private void WriteKnockdown(Evidence row, long victim, long? attacker, string source) {
         writer.WriteLine(JsonSerializer.Serialize(new {
             type = "combat_downed", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-            targetId = victim, targetName = players.GetValueOrDefault(victim), killerId = attacker, observationSource = source
+            entityId = victim, targetName = players.GetValueOrDefault(victim), casterId = attacker, observationSource = source
         }, json));
         Interlocked.Increment(ref events);
     }
@@ -462,7 +462,7 @@ sealed class DecodedLogWriter : IDisposable {
         writer.WriteLine(JsonSerializer.Serialize(new {
             type = "combat_event", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
             eventCode = entry.Code, eventName = PhotonEvents.Label(entry.Code), fields,
-            spellIndex, spellInternalName = spell?.InternalName, spellEnglishName = spell?.EnglishName,
+            spellIndex, internalName = spell?.InternalName, spellEnglishName = spell?.EnglishName,
             spellNameResolution = spell?.NameResolution, spellEnglishDescription = spell?.EnglishDescription,
             photonRoundTripMs = roundTrip.Estimate(row), photonRoundTripSource = roundTrip.EstimateSource(row),
             unsupportedProcessingSource = (object?)null, sourceEvent = entry.Code
@@ -474,7 +474,7 @@ sealed class DecodedLogWriter : IDisposable {
             && double.TryParse(remainderText?.ToString(), out var remainder) && remainder <= 0 && players.ContainsKey(victim)) {
             writer.WriteLine(JsonSerializer.Serialize(new {
                 type = "combat_death", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-                targetId = victim, targetName = players[victim], killerId = attacker, observationSource = "photon-death-completion"
+                entityId = victim, targetName = players[victim], casterId = attacker, observationSource = "photon-death-completion"
             }, json));
             Interlocked.Increment(ref events);
         }
@@ -1021,7 +1021,7 @@ sealed class DecodedLogWriter : IDisposable {
         var key = entry.Code == 211 ? "4" : entry.Code == 93 ? "1" : "2";
         if (!entry.P.TryGetValue(key, out var raw) || !double.TryParse(Convert.ToString(raw, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var energy) || energy < 0) return;
         double? maxEnergy = entry.Code == 93 && entry.P.TryGetValue("2", out var maximumRaw) && double.TryParse(Convert.ToString(maximumRaw, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var maximum) && maximum > 0 ? maximum : null;
-        writer.WriteLine(JsonSerializer.Serialize(new { type = "mount_resource", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs, playerEntityId = id, playerName = players[id], energy, maxEnergy, eventCode = entry.Code }, json));
+        writer.WriteLine(JsonSerializer.Serialize(new { type = "mount_resource", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs, entityId = id, playerName = players[id], energy, maxEnergy, eventCode = entry.Code }, json));
         Interlocked.Increment(ref events);
     }
 
@@ -1149,7 +1149,7 @@ sealed class DecodedLogWriter : IDisposable {
         emittedPlayerResources[state.EntityId] = state;
         writer.WriteLine(JsonSerializer.Serialize(new {
             type = "player_resource_state", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-            playerEntityId = state.EntityId, playerName = name, health = (sparse ?? state).Health,
+            entityId = state.EntityId, playerName = name, health = (sparse ?? state).Health,
             maxHealth = (sparse ?? state).MaxHealth, energy = (sparse ?? state).Energy,
             maxEnergy = (sparse ?? state).MaxEnergy,
             observationSource = source ?? playerResourceSources.GetValueOrDefault(state.EntityId, "unknown")
@@ -1223,7 +1223,7 @@ sealed class DecodedLogWriter : IDisposable {
         }).ToArray();
         writer.WriteLine(JsonSerializer.Serialize(new {
             type = "player_status_state", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-            playerEntityId = id, playerName = name, statuses = enriched, observationSource = "photon-character-status"
+            entityId = id, playerName = name, statuses = enriched, observationSource = "photon-character-status"
         }, json));
         Interlocked.Increment(ref events);
     }
@@ -1237,7 +1237,7 @@ sealed class DecodedLogWriter : IDisposable {
         var skills = selectedSkillIndexes.Select((index, slot) => SelectedSkill(slot, index)).ToArray();
         emittedQualitySignatures[id] = QualitySignature(id, equipment);
         var observation = new { type = "player_observed", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-            playerEntityId = id, playerName = name, hostile, equipment = gear, selectedSkills = skills, serverName = ServerFor(row), observationSource = source,
+            entityId = id, playerName = name, hostile, equipment = gear, selectedSkills = skills, serverName = ServerFor(row), observationSource = source,
             itemCatalogSource = items == ItemCatalog.Empty ? "unavailable" : "ao-bin-dumps" };
         writer.WriteLine(JsonSerializer.Serialize(observation, json));
         Interlocked.Increment(ref events);
@@ -1268,7 +1268,7 @@ sealed class DecodedLogWriter : IDisposable {
         // A rebound row is written only when an earlier id existed and a name is known.
         if (previous is null || string.IsNullOrWhiteSpace(name)) return;
         writer.WriteLine(JsonSerializer.Serialize(new { type = "local_player_rebound", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-            playerEntityId = id, previousPlayerEntityId = previous, playerName = name, serverName = ServerFor(row), observationSource = source }, json));
+            entityId = id, previousPlayerEntityId = previous, playerName = name, serverName = ServerFor(row), observationSource = source }, json));
         Interlocked.Increment(ref events);
         Console.Error.WriteLine($"[lorrario] local_player_bound name={name} previousId={previous} id={id} server={ServerFor(row)}");
     }
@@ -1286,7 +1286,7 @@ sealed class DecodedLogWriter : IDisposable {
         // Written at most once per writer, when the local id and name are first both known.
         loginWritten = true;
         writer.WriteLine(JsonSerializer.Serialize(new { type = "local_login", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-            playerEntityId = playerId, playerName = localPlayerName, serverName = ServerFor(row), observationSource = "join-plus-local-profile" }, json));
+            entityId = playerId, playerName = localPlayerName, serverName = ServerFor(row), observationSource = "join-plus-local-profile" }, json));
         Interlocked.Increment(ref events);
         Console.Error.WriteLine($"[lorrario] local_player name={localPlayerName} id={playerId} server={ServerFor(row)}");
     }

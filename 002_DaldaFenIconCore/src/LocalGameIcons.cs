@@ -172,7 +172,7 @@ public sealed class LocalGameIcons : IDisposable
                 }
                 IconsChanged?.Invoke();
             }
-            catch (Exception ex) { foreach ((string kind, string name, int? quality) in missing) { unavailable.TryAdd(PathFor(kind, name, quality), true); } Failed?.Invoke(ex); }
+            catch (Exception ex) { foreach ((string kind, string name, int? quality) in missing) { unavailable.TryAdd(PathFor(kind, name, quality), true); } if (ex is not KeyNotFoundException) { Failed?.Invoke(ex); } }
             finally { gate.Release(); }
         });
     }

@@ -58,4 +58,15 @@ internal sealed partial class ResourceHistory
     /// empty array.
     /// </summary>
     internal FighterState[] At(long timestamp) => checkpoints.LastOrDefault(point => point.timestamp <= timestamp).states ?? [];
+
+    /// <summary>
+    /// A reading replaces the value; a change moves a known value. What a row leaves out keeps the
+    /// previous value, and a row that tells nothing new leaves the reading as it was.
+    /// </summary>
+    static ResourceValue Apply(ResourceValue previous, double? value, double? maximum, double? change, long at)
+    {
+        var next = value ?? (change is { } delta && previous.Value is { } known ? known + delta : null);
+        if (next is null && maximum is null) return previous;
+        return new(next ?? previous.Value, maximum ?? previous.Maximum, DataConstants.ObservedResource, at);
+    }
 }
