@@ -26,7 +26,7 @@ internal sealed class PhotonRoundTripTracker
         if (Timestamp(row) is not { } timestamp
             || packet.Length < 12
             || packet[2] == 1
-            || row.Direction is not "album_to_photon" and not "photon_to_album")
+            || row.Direction is not ApplicationText.AlbumPhoton and not ApplicationText.PhotonAlbum)
             return;
         var flow = Flow(row);
         for (int offset = 12, command = 0, size = 0; command < packet[3] && offset + 12 <= packet.Length; offset += size, command++)
@@ -133,3 +133,13 @@ internal readonly record struct PredictiveVideoOptions(
     int AfterSeconds,
     bool IncludeDisengagement,
     bool StartAtEnemy = false);
+
+/// <summary>
+/// The two Evidence.Direction values: "in" from the client to the game server, "out" from the
+/// server to the client.
+/// </summary>
+internal static class ApplicationText
+{
+    public const string AlbumPhoton = "in";
+    public const string PhotonAlbum = "out";
+}

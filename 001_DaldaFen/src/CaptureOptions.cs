@@ -43,7 +43,7 @@ internal sealed class CaptureOptions
             {
                 options.Backend = args[++i].Equals(ProtectedStrings.AlternateBackendName(), StringComparison.OrdinalIgnoreCase)
                     ? CaptureBackend.Npcap
-                    : CaptureBackend.RawSocket;
+                    : CaptureBackend.Native;
                 continue;
             }
             if (arg == ProtectedStrings.OutputSwitch() && hasValue)
@@ -168,7 +168,7 @@ internal sealed class CaptureOptions
 
         // Defaults apply only after every argument is read, so the mode and output switches may
         // come in any order.
-        if (options.Mode == CaptureMode.Capture)
+        if (options.Mode == CaptureMode.Log)
             options.Output ??= Path.Combine(Environment.CurrentDirectory, ProtectedStrings.DefaultCaptureFileName());
         if (options.Mode == CaptureMode.Probe)
             options.Output ??= Path.Combine(Environment.CurrentDirectory, ProtectedStrings.DefaultProbeFileName());

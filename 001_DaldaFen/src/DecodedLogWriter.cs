@@ -104,7 +104,7 @@ sealed class DecodedLogWriter : IDisposable {
         // The schema header is written only to a new or empty file, so appended sessions do not
         // repeat it.
         if (writer.BaseStream.Length == 0) {
-            writer.WriteLine(JsonSerializer.Serialize(new { type = "schema", schemaVersion = 2 }, json));
+            writer.WriteLine(JsonSerializer.Serialize(new { format = "albion-smart-pvp.processed-log/v1", type = "schema", schemaVersion = 2 }, json));
         }
         // Created disarmed; ScheduleEnemyLeaveTimer arms it as a one-shot for the next deadline.
         enemyLeaveTimer = new Timer(_ => ResolveExpiredEnemyLeaves(), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
@@ -246,7 +246,7 @@ sealed class DecodedLogWriter : IDisposable {
         localIpDirty = true;
         currentMapStartedAtUnixMs = row.TimestampUnixMs;
         RememberResolvedDynamicMap(resolved);
-        WriteMapContext(row, resolved, entry.Kind == "pot" ? "pot" : "photon-clusterinfo");
+        WriteMapContext(row, resolved, entry.Kind == "response" ? "pot" : "photon-clusterinfo");
         // Status events can arrive just before the cluster report. Statuses seen within 5 s on
         // either side of this row still resolve the instance zone.
         if (localPlayerId is { } localId && playerStatuses.TryGetValue(localId, out var localStatuses)
@@ -558,7 +558,7 @@ sealed class DecodedLogWriter : IDisposable {
     /// start within 45 s of that end: ending at 100000 ms allows a start up to 145000 ms.
     /// </summary>
     private bool CanMerge(PvpVideoRecord previous, PvpVideoRecord round) =>
-        previous.CompletionReason == "all hostile players defeated" &&
+        previous.CompletionReason == "all hostile players player-died" &&
         (!predictiveVideo || (previous.EndedAtUnixMs is { } ended && round.StartedAtUnixMs <= ended + (long)PredictiveReengageGap.TotalMilliseconds)) &&
         previous.LocalEntityId is > 0 &&
         previous.LocalEntityId == round.LocalEntityId &&
@@ -886,7 +886,7 @@ sealed class DecodedLogWriter : IDisposable {
     }
 
     private void RegisterItemPower(Evidence row, Decoded entry) {
-        if (entry.Kind != "res") return;
+        if (entry.Kind != "response") return;
         // An outgoing response of this kind with exactly ten object ids binds those ids to the
         // inspected GUID.
         if (row.Direction == "out" && entry.P.GetValueOrDefault("255")?.ToString() == "123"
@@ -1230,7 +1230,7 @@ sealed class DecodedLogWriter : IDisposable {
 
     private void WritePlayerObserved(Evidence row, long id, string? name, int[] equipment, bool hostile, string source) {
         // Ten fixed slot names; equipment is read by position and must hold at least ten entries.
-        string[] slots = ["bag1", "head", "bag2", "shoes", "cape", "bag3", "mount", "poison", "food1", "food2"];
+        string[] slots = ["mainHand", "offHand", "head", "chest", "shoes", "bag", "cape", "mount", "potion", "food"];
         var selectedSkillIndexes = playerSelectedSkills.TryGetValue(id, out var observedSkills) ? observedSkills : [];
         var gear = slots.Select((slot, index) => Equipment(slot, equipment[index],
             ConsumableSkill(index, selectedSkillIndexes), EquipmentQuality(id, index, equipment[index]))).ToArray();
@@ -1308,10 +1308,8 @@ sealed class DecodedLogWriter : IDisposable {
         // non-numeric suffix gives 0.
         if (itemName is not null && itemName.LastIndexOf('@') is var at && at >= 0)
             _ = int.TryParse(itemName[(at + 1)..], out enchantment);
-        // Only the bag1 slot can flag a fishing rod.
-        var isFishingRod = slot == "bag1" && (itemName?.Contains("_FISHING_FISHINGROD", StringComparison.OrdinalIgnoreCase) ?? false);
         return new(slot, itemIndex, itemName, item?.EnglishName, enchantment, item?.StaticItemPower, consumableSkill?.SpellIndex,
-            consumableSkill?.InternalName, consumableSkill?.EnglishName, isFishingRod, qualityItem?.Item.Quality,
+            consumableSkill?.InternalName, consumableSkill?.EnglishName, item?.PowerDefinition?.TwoHanded == true, qualityItem?.Item.Quality,
             qualityItem?.Item.ObjectId, qualityItem?.Source);
     }
 

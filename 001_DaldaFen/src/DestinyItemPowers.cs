@@ -154,7 +154,7 @@ internal sealed class DestinyItemPowerState
             if (item?.PowerDefinition is not { } definition) return null;
             var quality = objects.CandidateQuality(type);
             if (quality is not null) candidates++; else assumed++;
-            inputs[slot] = new(definition.BasePower, quality ?? 1, catalog.Destiny.Bonus(item.InternalName, levels), definition.MasteryModifier);
+            inputs[slot] = new(definition.BasePower, quality ?? 1, catalog.Destiny.Bonus(item.InternalName, levels), definition.MasteryModifier, 0, 0);
         }
         var average = ItemPowerCalculator.Average(inputs, hands, (float?)cap?.X, (float?)cap?.Y);
         return average is { } value && float.IsFinite(value) ? new(value, assumed, candidates, HasSnapshot) : null;

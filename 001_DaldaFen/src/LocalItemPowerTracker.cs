@@ -58,7 +58,7 @@ internal sealed class LocalItemPowerTracker
 
     public ObservedEquipmentItem? Observe(Decoded message)
     {
-        if (message.Kind != 3 || message.Code != 30 || !Integer(message.P, "0", out var objectId) ||
+        if (message.Kind != "response" || message.Code != 30 || !Integer(message.P, "0", out var objectId) ||
             objectId <= 0 || !Integer(message.P, "8", out var item) ||
             item <= 0 || item > int.MaxValue) return null;
         // The field that holds the ornament string decides the layout: a string at key 3 puts it

@@ -99,7 +99,7 @@ internal static class NpcapCapture
         return true;
     }
 
-    private static bool TryUdp(ReadOnlySpan<byte> ip, out IPAddress source, out IPAddress destination, out ushort sourcePort, out ushort destinationPort, out byte[] payload)
+    internal static bool TryUdp(ReadOnlySpan<byte> ip, out IPAddress source, out IPAddress destination, out ushort sourcePort, out ushort destinationPort, out byte[] payload)
     {
         source = destination = IPAddress.None; sourcePort = destinationPort = 0; payload = [];
         // Only IPv4 packets with protocol 17 (UDP) pass.
@@ -121,7 +121,7 @@ internal static class NpcapCapture
     /// <summary>
     /// A packet matches when either port is 5055, 5056 or 5058, covering both directions.
     /// </summary>
-    private static bool IsAlbion(ushort source, ushort destination) => source == 5055 || source == 5056 || source == 5058 || destination == 5055 || destination == 5056 || destination == 5058;
+    internal static bool IsAlbion(ushort source, ushort destination) => source == 5055 || source == 5056 || source == 5058 || destination == 5055 || destination == 5056 || destination == 5058;
     private static string Error(StringBuilder error) => error.Length == 0 ? "The Npcap function failed." : error.ToString();
     private static string PtrError(nint handle) => Marshal.PtrToStringAnsi(pcap_geterr(handle)) ?? "The Npcap function failed.";
 }
