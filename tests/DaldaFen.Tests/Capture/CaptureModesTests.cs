@@ -27,8 +27,8 @@ public sealed class CaptureModesTests : IDisposable
         // The opponent's character arrives in fragments over two datagrams; a second decode of the
         // completing datagram would find no fragments left, so both writers must share one.
         var fragments = Fragments(Event(29, (0, 300), (1, "Third"), (40, new int[10])), 40, 900);
-        duel.Insert(2, (150, Packet(fragments[..2])));
-        duel.Insert(3, (160, Packet(fragments[2..])));
+        duel.Insert(2, (150, Packet(fragments[..1])));
+        duel.Insert(3, (160, Packet(fragments[1..])));
         using var stop = new CancellationTokenSource();
         var probe = new ProbeLogWriter(probePath, CaptureProgram.Json);
         var log = new DecodedLogWriter(logPath, CaptureProgram.Json, SpellCatalog.Empty, ItemCatalog.Empty, MapCatalog.Empty, null);
