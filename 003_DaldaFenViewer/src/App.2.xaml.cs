@@ -1,30 +1,20 @@
 using System.Windows;
-using System.Windows.Threading;
 
 namespace DaldaFen.Viewer;
 
 public partial class App : System.Windows.Application
 {
-    protected override void OnStartup(StartupEventArgs e)
-    {
-        // Both handlers are attached after base startup, so only exceptions raised later are
-        // logged through them.
-        base.OnStartup(e);
-        DispatcherUnhandledException += (_, args) =>
+    /// <summary>
+    /// The structured record of a UI exception, beside the diagnostics report OnDispatcherException
+    /// writes; the user is told once, there.
+    /// </summary>
+    private static void RecordDispatcherException(Exception exception) =>
+        ErrorLogService.RecordEvent("viewer_unhandled_exception", new
         {
-            ErrorLogService.RecordEvent("viewer_unhandled_exception", new
-            {
-                exceptionType = args.Exception.GetType().FullName,
-                exceptionMessage = args.Exception.Message,
-                exceptionStackTrace = args.Exception.StackTrace,
-            });
-            MessageBox.Show(args.Exception.Message, L.T("Viewer error"), MessageBoxButton.OK, MessageBoxImage.Error);
-            // Marking the exception handled keeps the viewer running after the message box closes
-            // instead of letting the dispatcher tear the process down.
-            args.Handled = true;
-        };
-        InstallCrashHandlers();
-    }
+            exceptionType = exception.GetType().FullName,
+            exceptionMessage = exception.Message,
+            exceptionStackTrace = exception.StackTrace,
+        });
 
     private static void InstallCrashHandlers()
     {

@@ -86,6 +86,7 @@ public partial class App : Application
 		System.Windows.Controls.ToolTipService.BetweenShowDelayProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(100));
 		DispatcherUnhandledException += OnDispatcherException;
 		AppDomain.CurrentDomain.UnhandledException += (_, args) => ViewerDiagnostics.Write("Unhandled process exception", args.ExceptionObject as Exception);
+		InstallCrashHandlers();
 		TaskScheduler.UnobservedTaskException += (_, args) =>
 		{
 			ViewerDiagnostics.Write("Unobserved task exception", args.Exception);
@@ -112,6 +113,7 @@ public partial class App : Application
 		// Handled keeps the app running after the error is logged and the user told.
 		e.Handled = true;
 		ViewerDiagnostics.Write("Unhandled UI exception", e.Exception);
+		RecordDispatcherException(e.Exception);
 		MessageBox.Show(L.T("Albion Smart PvP ran into a problem. Please restart the app. Details were saved for support."), L.T("Albion Smart PvP error"), MessageBoxButton.OK, MessageBoxImage.Error);
 	}
 }

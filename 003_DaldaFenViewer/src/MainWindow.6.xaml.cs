@@ -12,7 +12,6 @@ public partial class MainWindow : Window
 {
     private sealed record PlayerProfile(string Name, string MainHand, string MainHandInternalName);
     private sealed record HealthChange(long TimestampUnixMs, long Causer, long Target, double Amount, double? NewHealth, JsonElement Root);
-    private sealed partial record FightDeath(long PlayerId, long? KillerId, long TimestampUnixMs);
     private sealed record FightReviewSummary(string Icon, string ResultText, string DirectPlayersText);
     private sealed record ReviewScopeOption(
         string ResultIcon,

@@ -20,6 +20,12 @@ namespace DaldaFen.Viewer;
 public partial class MainWindow : Window
 {
     /// <summary>
+    /// One fighter's resource at the end of a cast, as a bar: the reading and its maximum, either
+    /// unknown when not observed.
+    /// </summary>
+    private sealed record ResourceBarView(long EntityId, string Resource, double? Value, double? Maximum);
+
+    /// <summary>
     /// One row per ability cast; the inline amount strings and the background brush are computed
     /// once in the constructor, not per binding.
     /// </summary>

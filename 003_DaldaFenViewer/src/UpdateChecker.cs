@@ -44,3 +44,9 @@ internal sealed record UpdateManifest(
 	string PortableExe = null,
 	string PortableExeSha256 = null,
 	long? PortableExeSize = null);
+
+internal static class AppUpdates
+{
+	/// <summary>The running version, major.minor.patch.</summary>
+	public static string? CurrentVersion => System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3);
+}

@@ -36,3 +36,22 @@ internal static class ViewerDiagnostics
 		}
 	}
 }
+
+/// <summary>
+/// Structured viewer events, one JSON object a line, in the same logs folder as the diagnostics
+/// reports. A failed write is dropped: logging never takes the viewer down.
+/// </summary>
+internal static class ErrorLogService
+{
+	public static void RecordEvent(string name, object details)
+	{
+		try
+		{
+			var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Albion Smart PvP", "logs");
+			Directory.CreateDirectory(directory);
+			var line = System.Text.Json.JsonSerializer.Serialize(new { timestampUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), name, details });
+			lock (typeof(ErrorLogService)) File.AppendAllText(Path.Combine(directory, "viewer-events.jsonl"), line + Environment.NewLine);
+		}
+		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+	}
+}

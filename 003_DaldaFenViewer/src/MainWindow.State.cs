@@ -1,0 +1,90 @@
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using DaldaFen.FightCore;
+using Image = System.Windows.Controls.Image;
+
+namespace DaldaFen.Viewer;
+
+/// <summary>
+/// The window's start: the state every part shares, the controls that only hold values, and the
+/// constructor that builds the window, restores the settings and starts the playback clock.
+/// </summary>
+public partial class MainWindow : Window
+{
+    internal TextBlock Status = null!;
+    internal TextBox VideoStartUnixMs = null!;
+    internal ComboBox ReviewScope = null!;
+    internal TextBox AlbionFolder = null!;
+    internal CheckBox RecordVideo = null!;
+    internal CheckBox RecordPvpVideo = null!;
+    internal ComboBox CaptureBackend = null!;
+    internal Image SelectedReviewZoneIcon = null!;
+    internal TextBlock SelectedReviewZoneFallback = null!;
+    internal Image SelectedReviewResultIcon = null!;
+
+    private VirtualVideoTimeline? virtualVideo;
+    private int virtualClipIndex;
+    private double? pendingClipPosition;
+    private bool resumeClipAfterOpen, playing, seeking, uiReady;
+    private readonly DispatcherTimer clock = new() { Interval = TimeSpan.FromMilliseconds(100) };
+    private double? pendingSeekMilliseconds;
+    private string? videoFilePath, logFilePath, snackbarError, captureError, pendingLatestCaptureId;
+    private double playbackSpeed = 1;
+    private long videoStart;
+    private CaptureRecord? selectedCapture, activeCapture;
+    private TimelineEvent[] loadedEvents = [], allLoadedEvents = [];
+    private bool smartCoachProcessing, videoProcessingSnackbar, syncingPvpCastSelection, changingReviewScope, videoFocus, restoringSettings;
+    private CoachQuota? coachQuota;
+    private int coachQuotaGeneration;
+    private readonly CoachQuotaCache coachQuotaCache = new();
+    private readonly List<AiTimelineCue> aiTimeline = [];
+    private DispatcherTimer? coachSnackbarTimer;
+    private readonly ObservableCollection<TimelineEvent> events = [];
+    private readonly ObservableCollection<PvpCastRow> pvpCasts = [];
+    private (Uri Source, double MediaMs, double TimelineMs, long DeadlineTicks)? seekInFlight;
+    private FightReview? currentFightReview;
+    private long[] reviewParticipantIds = [];
+    private ConsumableIconCatalog consumableIcons = ConsumableIconCatalog.Empty;
+    private readonly Dictionary<string, FightReview> fightReviews = [];
+    private FightLog? fightLog;
+    private readonly DaldaFenSettingsStore settingsStore = new();
+    private DaldaFenUserSettings preferences = new();
+    private CaptureLibrary captureLibrary;
+    private bool reviewDuringVideoExport, captureStopping, capturePlayerSynchronized, predictiveCaptureActive, closeAfterCapture;
+    private Process? captureProcess;
+    private CancellationTokenSource? probeReplayCancellation;
+    private readonly List<string> probeReviewDirectories = [];
+    private int iconDownloadGeneration, iconRefreshQueued;
+    private bool iconsDownloading;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        Status = new TextBlock { HorizontalAlignment = HorizontalAlignment.Right };
+        Footer.Children.Add(Status);
+        ReviewScope = new ComboBox { DisplayMemberPath = "ScopeText", MinWidth = 240, HorizontalAlignment = HorizontalAlignment.Right };
+        ReviewScope.SelectionChanged += ReviewScopeSelected;
+        SelectedReviewZoneIcon = new Image { Width = 20, Height = 20 };
+        SelectedReviewZoneFallback = new TextBlock();
+        SelectedReviewResultIcon = new Image { Width = 20, Height = 20 };
+        ReviewToolbar.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { SelectedReviewZoneIcon, SelectedReviewZoneFallback, SelectedReviewResultIcon, ReviewScope } });
+        VideoStartUnixMs = new TextBox();
+        VideoStartUnixMs.TextChanged += VideoStartChanged;
+        AlbionFolder = new TextBox();
+        RecordVideo = new CheckBox();
+        RecordPvpVideo = new CheckBox();
+        CaptureBackend = new ComboBox { ItemsSource = new[] { "native", "npcap" } };
+        PvpCasts.ItemsSource = pvpCasts;
+        PvpCasts.DisplayMemberPath = nameof(PvpCastRow.SpellDisplay);
+        foreach (var speed in new[] { "1/16×", "1/8×", "1/4×", "1/2×", "1×" }) SpeedChoice.Items.Add(speed);
+        clock.Tick += (_, _) => UpdateClock();
+        captureLibrary = new CaptureLibrary(settingsStore.Read().RecordingsFolder);
+        RestoreSettings();
+        NamePrivacy.Mode = preferences.EffectiveNamePrivacy;
+        uiReady = true;
+        Closed += (_, _) => CleanupProbeReviewDirectories();
+    }
+}
