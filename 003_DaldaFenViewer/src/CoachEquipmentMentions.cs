@@ -105,6 +105,11 @@ internal sealed class CoachEquipmentMentions
         return text;
     }
 
+    /// <summary>Coach text as plain words and icon chips for each item or spell it names.</summary>
+    public IReadOnlyList<MainWindow.AiDescriptionPart> Coach(string text) =>
+        Split(text).Select(part => part.InternalName is null ? MainWindow.AiDescriptionPart.Words(part.Text)
+            : MainWindow.AiDescriptionPart.Cast(part.Text, new MainWindow.IconRequest(part.Kind, part.InternalName))).ToArray();
+
     public IEnumerable<CoachEquipmentMention> Split(string text)
     {
         // With no names every segment is plain text, including an empty input, which still yields

@@ -155,62 +155,30 @@ public partial class MainWindow : Window
     private static string ReviewKey(long start, long end, long self, IEnumerable<long> allies) =>
         $"{start}/{end}/{self}/{string.Join(",", allies.Where(id => id != self).Distinct().Order())}";
 
+    /// <summary>
+    /// One row per cast the engine reviewed, without the game's system markers, with both sides'
+    /// statuses at the cast and the fighters' resources at its last activity.
+    /// </summary>
     private IEnumerable<PvpCastRow> BuildPvpCastRows(long start, long? end, long selfId, IReadOnlySet<long> allies, HashSet<long> enemies, Dictionary<long, PlayerProfile> profiles)
     {
-        // When the selected capture is the live one, the local time column is left empty.
-        var loaded = activeCapture?.Id == selectedCapture?.Id;
         var fight = ReviewAt(start, end, selfId, allies.Where(id => id != selfId));
         if (fight is null) yield break;
-        foreach (var action in fight.Actions)
+        var checkpoints = ReconcileFightStatuses(ReadFightStatusRows(end), selfId, enemies);
+        string Name(long id) => profiles.TryGetValue(id, out var profile) && IsConfirmedPlayerName(profile.Name) ? profile.Name : RawNameAt(fight, id);
+        foreach (var cast in fight.Casts.Where(cast => PvpSkillFilter.IsPlayerFacing(cast.InternalName)))
         {
-            var damageEvents = fight.DamageEvents.Where(row => row.CauseEventId == action.EventId).ToArray();
-            // Prefers the damage event whose amount equals the action's damage and falls back to
-            // the first event caused by the action.
-            var primaryDamage = damageEvents.FirstOrDefault(row => row.Amount == action.Damage) ?? damageEvents.FirstOrDefault();
-            // Profiles are only shown for self and enemies, so ally casters and targets get empty
-            // skill and equipment lists.
-            var caster = IsFightActor(action.CasterId, selfId, enemies) && profiles.TryGetValue(action.CasterId, out var casterProfile) ? casterProfile : null;
-            var target = action.TargetId.HasValue && IsFightActor(action.TargetId.Value, selfId, enemies) && profiles.TryGetValue(action.TargetId.Value, out var targetProfile) ? targetProfile : null;
-            var consumableEvent = action.KnownConsumableSkillEventBeforeCast == true
-                ? fight.SkillEvents.FirstOrDefault(row => row.EventId == action.KnownConsumableSkillEventId)
-                : null;
-            yield return new PvpCastRow(
-                action.StartedAtUnixMs,
-                VideoTimestampForUnixMs(action.StartedAtUnixMs),
-                loaded ? null : LocalTimestamp(action.StartedAtUnixMs, CultureInfo.CurrentCulture),
-                MetaLabel(action.SpellInternalName, action.SpellName),
-                MetaLabel(consumableEvent?.PotionInternalName, consumableEvent?.PotionName),
-                caster?.SelectedSkills.Count > 0 ? caster.SelectedSkillsForDisplay : caster?.Skills ?? Array.Empty<JsonElement>(),
-                target?.SelectedSkills ?? Array.Empty<JsonElement>(),
-                caster?.Equipment ?? Array.Empty<JsonElement>(),
-                target?.Equipment ?? Array.Empty<JsonElement>(),
-                ResolveSelfShotStatus(action, caster, selfId),
-                action.SelfShot?.SourceInternalName,
-                primaryDamage?.EventId,
-                DamageFlags(primaryDamage));
-        }
-        var lethalDamage = new HashSet<long>(fight.LethalHits.Select(hit => hit.DamageEventId));
-        // Damage not caused by any listed action gets its own row, so hits from summons and lethal
-        // hits still appear.
-        foreach (var damage in fight.DamageEvents.Where(row => row.CauseEventId is null || !fight.Actions.Any(action => action.EventId == row.CauseEventId)))
-        {
-            // Non-lethal damage within 50 ms of a fight-related effect removal is skipped. A
-            // lethal hit is always kept.
-            if (!lethalDamage.Contains(damage.EventId) && fight.StatusEvents.Any(status => status.Change == "remove" && Math.Abs(status.Timestamp - damage.Timestamp) <= 50 && IsFightEffect(status.CasterId, status.TargetId, selfId, enemies))) continue;
-            var summon = lethalDamage.Contains(damage.EventId) ? "lethal hit" : "summon damage";
-            var caster = IsFightActor(damage.CasterId, selfId, enemies) && profiles.TryGetValue(damage.CasterId, out var casterProfile) ? casterProfile : null;
-            var targetKnown = IsFightActor(damage.TargetId, selfId, enemies);
-            var target = targetKnown && profiles.TryGetValue(damage.TargetId, out var targetProfile) ? targetProfile : null;
-            yield return new PvpCastRow(damage.Timestamp, VideoTimestampForUnixMs(damage.Timestamp), loaded ? null : LocalTimestamp(damage.Timestamp, CultureInfo.CurrentCulture), $"{summon}: {damage.Amount} dmg", "none", caster?.SelectedSkills.Count > 0 ? caster.SelectedSkillsForDisplay : caster?.Skills ?? Array.Empty<JsonElement>(), target?.SelectedSkills ?? Array.Empty<JsonElement>(), caster?.Equipment ?? Array.Empty<JsonElement>(), target?.Equipment ?? Array.Empty<JsonElement>(), ResolveDamageSelfShotStatus(damage, caster, selfId), SelfShotActionCatalog.Observed(damage.SpellInternalName)?.MarkerInternalName ?? damage.ObservedSourceInternalName, damage.EventId, DamageFlags(damage));
-        }
-        // Healing gets its own row only when it has no cause, or when its cause is neither a
-        // listed action nor a listed damage event.
-        foreach (var healing in fight.HealingEvents.Where(row => row.CauseEventId is null || !fight.Actions.Any(action => action.EventId == row.CauseEventId) && !fight.DamageEvents.Any(damage => damage.EventId == row.CauseEventId)))
-        {
-            var caster = IsFightActor(healing.CasterId, selfId, enemies) && profiles.TryGetValue(healing.CasterId, out var casterProfile) ? casterProfile : null;
-            var targetKnown = IsFightActor(healing.TargetId, selfId, enemies);
-            var target = targetKnown && profiles.TryGetValue(healing.TargetId, out var targetProfile) ? targetProfile : null;
-            yield return new PvpCastRow(healing.Timestamp, VideoTimestampForUnixMs(healing.Timestamp), loaded ? null : LocalTimestamp(healing.Timestamp, CultureInfo.CurrentCulture), $"healing: {healing.Amount} HP", "none", caster?.SelectedSkills.Count > 0 ? caster.SelectedSkillsForDisplay : caster?.Skills ?? Array.Empty<JsonElement>(), target?.SelectedSkills ?? Array.Empty<JsonElement>(), caster?.Equipment ?? Array.Empty<JsonElement>(), target?.Equipment ?? Array.Empty<JsonElement>(), caster?.SelfShotEnabled == true && string.Equals(Text(caster.LastDamageEvent, "spellInternalName"), WarriorSolidShotCatalog.ActionInternalName, StringComparison.OrdinalIgnoreCase) ? L.T("Yes") : L.T("No / not observed"), HealingActionCatalog.TryGetObservedMarker(healing.SpellInternalName, out var marker) ? marker : healing.ObservedSourceInternalName, healing.EventId);
+            var (player, targets) = StatusesAt(checkpoints, cast.TimestampUnixMs, selfId, enemies);
+            var resources = cast.States.SelectMany(state => new[] { ("health", state.Health), ("energy", state.Energy), ("mount", state.Mount) }
+                .Where(resource => resource.Item2.Value is not null).Select(resource => new ResourceBarView(state.EntityId, resource.Item1, resource.Item2.Value, resource.Item2.Maximum))).ToArray();
+            yield return new PvpCastRow(cast.TimestampUnixMs, cast.LastActivityTimestampUnixMs,
+                cast.TargetId is { } target ? $"{Name(cast.CasterId)} → {Name(target)}" : Name(cast.CasterId), cast.Name,
+                cast.Damage, cast.Healing, cast.Shield, cast.CasterId == selfId, cast.InternalName, "spell",
+                cast.CasterId, cast.TargetId, cast.SpellIndex, resources, player, targets)
+            {
+                Evidence = cast, Source = Name(cast.CasterId), Target = cast.TargetId is { } named ? Name(named) : null,
+                Slot = fight.Players.FirstOrDefault(build => build.EntityId == cast.CasterId)?.Equipment
+                    .FirstOrDefault(item => Text(item, "slot") is "potion" or "food" && string.Equals(Text(item, "spellInternalName"), cast.InternalName, StringComparison.OrdinalIgnoreCase)) is { ValueKind: JsonValueKind.Object } used ? Text(used, "slot") : null
+            };
         }
     }
 

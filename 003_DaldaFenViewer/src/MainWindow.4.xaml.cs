@@ -83,7 +83,7 @@ public partial class MainWindow
             fightLog,
             review.Players.Select(player => player.EntityId),
             engagementAt
-        );
+        ).ToDictionary(state => state.EntityId);
         // The numbering has to match `n = index + 1` in the casts array. Both use the same sorted
         // `rows`, so a cast tag returned in the analysis maps back to its row.
         var numberedRows = rows
@@ -149,7 +149,7 @@ public partial class MainWindow
         // uses, not the head-first order of the property list.
         object Loadout(IReadOnlyList<JsonElement> skills) => new
         {
-            q = Skill(skills, 0), w = Skill(skills, 1), e = Skill(skills, 2), head = Skill(skills, 4), chest = Skill(skills, 3), shoes = Skill(skills, 5),
+            q = SkillInSlot(skills, 0), w = SkillInSlot(skills, 1), e = SkillInSlot(skills, 2), head = SkillInSlot(skills, 4), chest = SkillInSlot(skills, 3), shoes = SkillInSlot(skills, 5),
         };
         object AnalysisEquipment(JsonElement item) => new
         {
@@ -327,12 +327,8 @@ public partial class MainWindow
                     skill = row.SpellDisplay,
                     spellIndex = row.Evidence?.SpellIndex ?? row.SpellIndex,
                     spellInternalName = row.Evidence?.InternalName ?? row.SpellInternalName,
-                    rawEventId = row.Evidence?.RawEventId,
+                    rawEventId = row.Evidence?.Sources.FirstOrDefault()?.Row,
                     dataRevision = row.DisplayPipelineRevision,
-                    itemIndex = row.Evidence?.ItemIndex,
-                    itemInternalName = row.Evidence?.ItemInternalName,
-                    identityKind = row.Evidence?.IdentityKind,
-                    semanticRole = row.Evidence?.SemanticRole,
                     casterId = row.Evidence?.CasterId,
                     evidenceGroup = row.Evidence?.CasterId is not null
                         ? $"caster:{row.Evidence.CasterId}"
@@ -491,7 +487,9 @@ public partial class MainWindow
             : [];
         var dimensions = analysis.TryGetProperty("dimensions", out var dimensionsValue) && dimensionsValue.ValueKind == JsonValueKind.Array
             ? dimensionsValue.EnumerateArray().Select(value => new AiDimension(
-                L.T(Text(value, "name")), L.T(Text(value, "detail")))).ToArray()
+                Text(value, "name") ?? "", L.T(Text(value, "detail"))))
+                .Select(dimension => dimension.Key == "selection" ? dimension with { SelectionScores = result }
+                    : dimension.Key is "skills_exchange" or "cast_timing" ? dimension with { ExchangeAspects = exchange } : dimension).ToArray()
             : [];
         // Cues are ordered by absolute timestamp, so a cue without a timestamp (0) sorts first. A
         // cue without a kind becomes "breathing".
@@ -502,8 +500,8 @@ public partial class MainWindow
                         offsetMs: Number(value, "offsetMs", out long offset) ? offset : 0,
                         tag: Text(value, "tag") ?? "",
                         kind: Text(value, "kind") ?? "breathing",
-                        title: L.T(Text(value, "title")),
-                        detail: L.T(Text(value, "detail"))))
+                        title: CoachTimelineText.Resolve(L.T(Text(value, "title")), id => casts.GetValueOrDefault(id)?.SpellDisplay),
+                        detail: CoachTimelineText.Resolve(L.T(Text(value, "detail")), id => casts.GetValueOrDefault(id)?.SpellDisplay)))
                 .Cast<AiTimelineCue>().Where(cue => cue is not null).OrderBy(cue => cue.TimestampUnixMs).ToArray()
             : [];
         return new AiFightReport(dimensions, timeline);

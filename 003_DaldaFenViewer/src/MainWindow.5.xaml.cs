@@ -118,7 +118,7 @@ public partial class MainWindow : Window
         CaptureTabButton = new Button { Content = "Capture" };
         CaptureTabButton.Click += ShowCaptureWorkspace;
         ViewerTabButton = new Button { Content = "Review" };
-        ViewerTabButton.Click += ShowViewerWorkspace;
+        ViewerTabButton.Click += ViewerTab_Click;
         tabs.Children.Add(CaptureTabButton);
         tabs.Children.Add(ViewerTabButton);
         Header.Children.Add(tabs);
@@ -526,10 +526,10 @@ public partial class MainWindow : Window
         // A spellIndex of 65535 is treated as an empty slot and yields null, just like a missing
         // slot.
         return skill.ValueKind == JsonValueKind.Object && Number(skill, "spellIndex", out var index) && index != 65535
-            ? (Text(skill, "internalName"), Text(skill, "englishName"), StatusDescriptionFormatter.CoachDescription(Text(skill, "englishDescription")), index)
+            ? new { internalName = Text(skill, "internalName"), name = Text(skill, "englishName"), description = StatusDescriptionFormatter.CoachDescription(Text(skill, "englishDescription")), spellIndex = index }
             : null;
     }
-    private sealed record IconRequest(string Kind, string UniqueName, int? Quality = null);
+    internal sealed record IconRequest(string Kind, string UniqueName, int? Quality = null);
     /// <summary>
     /// Holds the interactions and deaths of one fight. Edges are kept in arrival order with
     /// duplicates allowed, and direction is ignored by Neighbors and Connected.

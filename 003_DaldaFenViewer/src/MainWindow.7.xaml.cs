@@ -76,6 +76,13 @@ public partial class MainWindow : Window
             IconKind = iconKind;
         }
         public ReviewedCast? Evidence { get; init; }
+        /// <summary>The consumable slot ("potion" or "food") the cast was used from, when it was one.</summary>
+        public string? Slot { get; init; }
+        public string Source { get; init; } = "";
+        public string? Target { get; init; }
+        public long StartedAtUnixMs => Evidence?.TimestampUnixMs ?? TimestampUnixMs;
+        public string DisplayPipelineRevision => FightReviewEngine.Version;
+        public string CaptureSource => Evidence?.Sources.FirstOrDefault()?.Source ?? "";
         public string Tooltip { get; init; } = "";
         /// <summary>
         /// The video position is taken from the cast start time, not its end time.
@@ -162,7 +169,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Inline AI text and exact cast icon.</summary>
-    private sealed record AiDescriptionPart(
+    internal sealed record AiDescriptionPart(
         string? Text,
         string? Name,
         IconRequest? Icon)
@@ -178,21 +185,25 @@ public partial class MainWindow : Window
         public static AiDescriptionPart Cast(string name, IconRequest icon) => new(null, name, icon);
     }
 
-    private sealed record AiExchangeAspect(
+    internal sealed record AiExchangeAspect(
         string Title,
         IReadOnlyList<AiDescriptionPart> DescriptionParts)
     {
+        /// <summary>One rated aspect of the coach's answer: its rating and verdict lead its detail.</summary>
+        public AiExchangeAspect(string title, int rating, string verdict, string detail, int order, bool Passive)
+            : this(title, [AiDescriptionPart.Words(string.Join(" ", new[] { $"{rating}/5", verdict, detail }.Where(text => !string.IsNullOrWhiteSpace(text))))]) { }
+
         public TextBlock DescriptionContent => AiDimension.RenderParts(DescriptionParts);
     }
 
-    private sealed record AiSelectionScore(
+    internal sealed record AiSelectionScore(
         string Title,
         IReadOnlyList<AiDescriptionPart> ReasonParts)
     {
         public TextBlock ReasonContent => AiDimension.RenderParts(ReasonParts);
     }
 
-    private sealed partial record AiDimension(
+    internal sealed partial record AiDimension(
         string Key,
         string Grade,
         string Description,
@@ -200,6 +211,9 @@ public partial class MainWindow : Window
         IReadOnlyList<AiSelectionScore> SelectionScores,
         IReadOnlyList<AiExchangeAspect> ExchangeAspects)
     {
+        /// <summary>A dimension as the coach names it, with its detail; selection and exchange rows join it later.</summary>
+        public AiDimension(string key, string description) : this(key, "", description, [AiDescriptionPart.Words(description)], [], []) { }
+
         /// <summary>
         /// "cast_timing" shares the Skills Exchange title with "skills_exchange", and any unknown
         /// key falls back to Overall.

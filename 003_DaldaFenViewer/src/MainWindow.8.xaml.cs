@@ -19,12 +19,17 @@ namespace DaldaFen.Viewer;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record AiDimension;
+    internal sealed partial record AiDimension;
     private sealed record AiTimelineCue(
         long TimestampUnixMs,
         int DurationMs,
         string Instruction,
-        bool IsCritical);
+        bool IsCritical)
+    {
+        /// <summary>A cue of the coach's timeline, shown for three seconds; "critical" ones stand out.</summary>
+        public AiTimelineCue(long timestampUnixMs, long offsetMs, string tag, string kind, string title, string detail)
+            : this(timestampUnixMs, 3000, string.IsNullOrWhiteSpace(detail) ? title : $"{title}: {detail}", kind == "critical") { }
+    }
     private sealed record AiFightReport(
         IReadOnlyList<AiDimension> Dimensions,
         IReadOnlyList<AiTimelineCue> Timeline);

@@ -200,7 +200,7 @@ public partial class MainWindow
 
     private async void ChoosePvpFight(object sender, RoutedEventArgs e)
     {
-        var picker = new PvpFightPickerWindow(captureLibrary, ownerCanEdit: false, exportingVideo: !reviewDuringVideoExport)
+        var picker = new PvpFightPickerWindow(captureLibrary, manage: false, allowManaging: !reviewDuringVideoExport)
         {
             Owner = this
         };

@@ -504,7 +504,7 @@ public partial class MainWindow : Window
                 var position = virtualVideo.FromMediaPosition(virtualClipIndex, mediaMs);
                 // In a shared appendable file, playback crosses clip boundaries without
                 // MediaEnded. This keeps the index in step with the media position.
-                virtualClipIndex = position.Clip;
+                virtualClipIndex = position.Index;
                 mediaMs = position.Local;
             }
             var milliseconds = mediaMs + (virtualVideo?.Offset(virtualClipIndex) ?? 0);

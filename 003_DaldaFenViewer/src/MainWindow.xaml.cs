@@ -119,8 +119,8 @@ public partial class MainWindow : Window {
         // Participants are the union of the graph's edge ends, victims, known killers, opponents,
         // allies and self, with duplicates removed. Self sorts first, then allies, then the rest,
         // each group by display name ignoring case.
-        var reviewIds = graph.Edges.SelectMany(edge => new[]{edge.SourceId,edge.TargetId}).Concat(graph.Deaths.Values.Select(death=>death.Victim))
-            .Concat(graph.Deaths.Values.Where(death=>death.Killer is long).Select(death=>death.Killer!.Value))
+        var reviewIds = graph.Edges.SelectMany(edge => new[]{edge.SourceId,edge.TargetId}).Concat(graph.Deaths.Values.Select(death=>death.PlayerId))
+            .Concat(graph.Deaths.Values.Where(death=>death.KillerId is long).Select(death=>death.KillerId!.Value))
             .Concat(opponentIds).Concat(allies).Append(selfId).Distinct().OrderBy(id => id==selfId?0:allies.Contains(id)?1:2)
             .ThenBy(id => DisplayPlayerName(RawNameAt(currentFightReview!, id),false), StringComparer.OrdinalIgnoreCase).ToArray();
         reviewParticipantIds = reviewIds;

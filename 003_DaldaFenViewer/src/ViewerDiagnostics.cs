@@ -10,7 +10,7 @@ namespace DaldaFen.Viewer;
 
 internal static class ViewerDiagnostics
 {
-	public static string Write(string context, Exception exception)
+	public static string Write(string context, Exception? exception = null)
 	{
 		// Builds the report before any file work so the temp fallback can still write the same
 		// text.
