@@ -1087,7 +1087,7 @@ sealed class DecodedLogWriter : IDisposable {
             entityId, playerName = localPlayerName, itemPower = estimate.Average, itemPowerSource = "calculated", calculated = true,
             hasProgression = estimate.HasProgression, assumedNormalSlots = estimate.AssumedNormalSlots,
             candidateQualitySlots = estimate.CandidateQualitySlots,
-            observationSource = "observed-destiny-roundup"
+            observationSource = "local_calculated_estimate"
         }, json));
         Interlocked.Increment(ref events);
         if (localServerPower is null)
@@ -1237,7 +1237,7 @@ sealed class DecodedLogWriter : IDisposable {
         var skills = selectedSkillIndexes.Select((index, slot) => SelectedSkill(slot, index)).ToArray();
         emittedQualitySignatures[id] = QualitySignature(id, equipment);
         var observation = new { type = "player_observed", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-            entityId = id, playerName = name, hostile, equipment = gear, selectedSkills = skills, serverName = ServerFor(row), observationSource = source,
+            entityId = id, playerName = name, hostile, equipment = gear, selectedSkills = skills, server = ServerFor(row), observationSource = source,
             itemCatalogSource = items == ItemCatalog.Empty ? "unavailable" : "ao-bin-dumps" };
         writer.WriteLine(JsonSerializer.Serialize(observation, json));
         Interlocked.Increment(ref events);
@@ -1268,7 +1268,7 @@ sealed class DecodedLogWriter : IDisposable {
         // A rebound row is written only when an earlier id existed and a name is known.
         if (previous is null || string.IsNullOrWhiteSpace(name)) return;
         writer.WriteLine(JsonSerializer.Serialize(new { type = "local_player_rebound", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-            entityId = id, previousPlayerEntityId = previous, playerName = name, serverName = ServerFor(row), observationSource = source }, json));
+            entityId = id, previousPlayerEntityId = previous, playerName = name, server = ServerFor(row), observationSource = source }, json));
         Interlocked.Increment(ref events);
         Console.Error.WriteLine($"[lorrario] local_player_bound name={name} previousId={previous} id={id} server={ServerFor(row)}");
     }
@@ -1286,7 +1286,7 @@ sealed class DecodedLogWriter : IDisposable {
         // Written at most once per writer, when the local id and name are first both known.
         loginWritten = true;
         writer.WriteLine(JsonSerializer.Serialize(new { type = "local_login", capturedAt = row.CapturedAt, timestampUnixMs = row.TimestampUnixMs,
-            entityId = playerId, playerName = localPlayerName, serverName = ServerFor(row), observationSource = "join-plus-local-profile" }, json));
+            entityId = playerId, playerName = localPlayerName, server = ServerFor(row), observationSource = "join-plus-local-profile" }, json));
         Interlocked.Increment(ref events);
         Console.Error.WriteLine($"[lorrario] local_player name={localPlayerName} id={playerId} server={ServerFor(row)}");
     }

@@ -309,8 +309,8 @@ internal sealed class CaptureLibrary
             try
             {
                 using var document = JsonDocument.Parse(line);
-                if (!document.RootElement.TryGetProperty("format", out var format) ||
-                    format.GetString() != "albion-smart-pvp.kill-log-backfill/v1") continue;
+                if (!document.RootElement.TryGetProperty("type", out var format) ||
+                    format.GetString() != "kill_log_item_power") continue;
                 var entry = JsonSerializer.Deserialize<KillLogBackfillInfo>(document.RootElement.GetRawText(), json);
                 if (entry == null) continue;
                 if (string.Equals(entry.Killer.Name, record.PlayerName, StringComparison.OrdinalIgnoreCase) ||

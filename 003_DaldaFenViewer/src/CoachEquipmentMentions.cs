@@ -19,9 +19,9 @@ internal sealed class CoachEquipmentMentions
         using var request = JsonDocument.Parse(requestJson);
         // The request nests the fight one level down as fight.fight; without both levels nothing
         // is collected and the pattern stays null.
-        if (!request.RootElement.TryGetProperty("fight", out var expectedFight)
+        if (!request.RootElement.TryGetProperty("input", out var expectedFight)
             || !expectedFight.TryGetProperty("fight", out var fight)) return mentions;
-        foreach (var collectionName in new[] { "playerBuild", "opponentBuild" })
+        foreach (var collectionName in new[] { "selectedEquipment", "opponentEquipment" })
         {
             if (!fight.TryGetProperty(collectionName, out var build) || build.ValueKind != JsonValueKind.Array) continue;
             foreach (var item in build.EnumerateArray())
@@ -35,7 +35,7 @@ internal sealed class CoachEquipmentMentions
                     // TryAdd keeps the first id seen for a name, so a player item wins over an
                     // opponent item with the same display name.
                     mentions.aliases.TryAdd(display, (itemId, "item"));
-                    if (collectionName == "playerBuild" && item.TryGetProperty("slot", out var slot) && slot.ValueKind == JsonValueKind.String)
+                    if (collectionName == "selectedEquipment" && item.TryGetProperty("slot", out var slot) && slot.ValueKind == JsonValueKind.String)
                     {
                         var key = slot.GetString();
                         if (key is not null) mentions.choices.TryAdd(key, new(display, itemId, "item"));
@@ -46,8 +46,8 @@ internal sealed class CoachEquipmentMentions
                     if (inGameName.Length >= 4) mentions.aliases.TryAdd(inGameName, (itemId, "item"));
                 }
         }
-        if (fight.TryGetProperty("playerLoadout", out var loadout) && loadout.ValueKind == JsonValueKind.Object)
-            foreach (var key in new[] { "q", "w", "e", "helmet", "chest", "shoes" })
+        if (fight.TryGetProperty("localLoadout", out var loadout) && loadout.ValueKind == JsonValueKind.Object)
+            foreach (var key in new[] { "q", "w", "e", "head", "chest", "shoes" })
                 if (loadout.TryGetProperty(key, out var loadoutSlot) && loadoutSlot.ValueKind == JsonValueKind.Object
                     && loadoutSlot.TryGetProperty("name", out var name) && name.ValueKind == JsonValueKind.String
                     && loadoutSlot.TryGetProperty("internalName", out var id) && id.ValueKind == JsonValueKind.String)

@@ -7,8 +7,8 @@ internal static class CoachPresentation
     public static bool HasOffHand(string requestJson)
     {
         using var request = JsonDocument.Parse(requestJson);
-        if (!request.RootElement.TryGetProperty("fight", out var expectedFight) || !expectedFight.TryGetProperty("fight", out var fight)
-            || !fight.TryGetProperty("playerBuild", out var build) || build.ValueKind != JsonValueKind.Array) return false;
+        if (!request.RootElement.TryGetProperty("input", out var expectedFight) || !expectedFight.TryGetProperty("fight", out var fight)
+            || !fight.TryGetProperty("selectedEquipment", out var build) || build.ValueKind != JsonValueKind.Array) return false;
         // An off-hand counts only when its entry has a non-blank name or internal name.
         return build.EnumerateArray().Any(item => item.ValueKind == JsonValueKind.Object
             && item.TryGetProperty("slot", out var slot) && slot.GetString() == "offHand"

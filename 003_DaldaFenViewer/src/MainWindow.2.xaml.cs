@@ -114,7 +114,7 @@ public partial class MainWindow : Window
             {
                 using var document = JsonDocument.Parse(line);
                 var root = document.RootElement;
-                if (Text(root, "format") != "albion-smart-pvp.player-observed/v1") continue;
+                if (Text(root, "type") != "player_observed") continue;
                 if (!root.TryGetProperty("equipment", out var equipment) || equipment.ValueKind != JsonValueKind.Array) continue;
                 // When both an id and a name are known, a line must match both.
                 if (entityId.HasValue && (!Number(root, "entityId", out var id) || id != entityId.Value)) continue;
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
             {
                 using var document = JsonDocument.Parse(line);
                 var root = document.RootElement;
-                if (Text(root, "format") != "albion-smart-pvp.player-status/v1" || !Timestamp(root, out var timestamp) || (end is not null && timestamp > end.Value)) continue;
+                if (Text(root, "type") != "player_status_state" || !Timestamp(root, out var timestamp) || (end is not null && timestamp > end.Value)) continue;
                 rows.Add(new TimelineEvent(timestamp, Category.Unknown, "player status", line, null));
             }
             catch { }
@@ -218,10 +218,10 @@ public partial class MainWindow : Window
             {
                 using var document = JsonDocument.Parse(row.RawJson);
                 var root = document.RootElement;
-                if (!Number(root, "entityId", out var entityId) || !IsFightActor(entityId, selfId, enemies) || !root.TryGetProperty("activeEffects", out var effects) || effects.ValueKind != JsonValueKind.Array) continue;
+                if (!Number(root, "entityId", out var entityId) || !IsFightActor(entityId, selfId, enemies) || !root.TryGetProperty("statuses", out var effects) || effects.ValueKind != JsonValueKind.Array) continue;
                 // Effects with a missing or zero spell index are dropped.
                 states[entityId] = effects.EnumerateArray()
-                    .Select(effect => new StatusEffectView(Integer(effect, "spellIndex") ?? 0, Text(effect, "spellInternalName"), Text(effect, "spellNameEnglish"), Text(effect, "spellDescriptionEnglish"), row.TimestampUnixMs))
+                    .Select(effect => new StatusEffectView(Integer(effect, "spellIndex") ?? 0, Text(effect, "internalName"), Text(effect, "englishName"), Text(effect, "englishDescription"), row.TimestampUnixMs))
                     .Where(effect => effect.SpellIndex != 0)
                     .ToArray();
                 // The states are copied so that later rows do not change this checkpoint.

@@ -153,7 +153,7 @@ public partial class MainWindow
         };
         object AnalysisEquipment(JsonElement item) => new
         {
-            slot = Text(item, "slot"), name = EquipmentName(item),
+            slot = Text(item, "slot"), name = EquipmentName(item), internalName = Text(item, "internalName"),
             downloadedItemPower = Number(item, "downloadedItemPower", out var downloadedPower) ? downloadedPower : (double?)null,
             staticItemPower = Number(item, "staticItemPower", out var staticPower) ? staticPower : (double?)null,
             provenance = Text(item, "provenance"),
@@ -387,16 +387,16 @@ public partial class MainWindow
             {
                 using var document = JsonDocument.Parse(stored.RawJson);
                 var eventRoot = document.RootElement;
-                var label = Text(eventRoot, "label");
+                var label = Text(eventRoot, "eventName");
                 if (label is not ("cast_start" or "cast_spell")
                     || !eventRoot.TryGetProperty("fields", out var fields)
-                    || !Number(fields, "casterId", out var caster)
+                    || !Number(fields, "CasterId1", out var caster)
                     || caster != localId)
                     continue;
                 var spellIndex = Number(eventRoot, "spellIndex", out var eventSpell)
                     ? eventSpell
                     : Number(fields, "spellIndex", out var fieldSpell) ? fieldSpell : -1;
-                var internalName = Text(eventRoot, "spellInternalName");
+                var internalName = Text(eventRoot, "internalName");
                 // A spell that is not equipped counts as a cape use only when its internal name
                 // contains "CAPE". All other spells are ignored.
                 var role = bySpell.TryGetValue(spellIndex, out var equippedRole)
@@ -404,7 +404,7 @@ public partial class MainWindow
                     : internalName?.Contains("CAPE", StringComparison.OrdinalIgnoreCase) == true ? "cape" : null;
                 if (role is null)
                     continue;
-                var name = Text(eventRoot, "spellNameEnglish") ?? internalName ?? $"Spell #{spellIndex}";
+                var name = Text(eventRoot, "spellEnglishName") ?? internalName ?? $"Spell #{spellIndex}";
                 // A later event for the same slot, in enumeration order, replaces the earlier one.
                 used[role] = (stored.TimestampUnixMs, name);
             }

@@ -391,8 +391,8 @@ public partial class MainWindow : Window
     /// </summary>
     private static Category Categorize(JsonElement root, string format, string label, HashSet<long> players)
     {
-        if (format == "albion-smart-pvp.player-observed/v1") return Category.PlayerShowup;
-        if (format is "albion-smart-pvp.login/v1" or "albion-smart-pvp.local-player/v1" or "albion-smart-pvp.player-dead/v1") return Category.PlayerCombat;
+        if (format == "player_observed") return Category.PlayerShowup;
+        if (format is "local_login" or "local_player_rebound" or "combat_death") return Category.PlayerCombat;
         if (label == "new_character") return Category.Players;
         if (label == "cast_finished") return Category.CastFinished;
         if (IsHealthUpdateLabel(label) || label is "cast_start" or "cast_spell" or "cast_finished" or "cast_hit" or "cast_hits" or "channeling_ended" or "forced_movement")
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
         if (root.TryGetProperty("cast", out var cast))
             foreach (var id in Numbers(cast, "casterId", "targetId", "targetIds")) yield return id;
         if (root.TryGetProperty("fields", out var fields))
-            foreach (var id in Numbers(fields, "affectedObjectId", "causerId", "casterId", "targetId", "targetIds")) yield return id;
+            foreach (var id in Numbers(fields, "AffectedId", "AffectedId1", "CasterId", "CasterId1", "TargetId")) yield return id;
         if (root.TryGetProperty("parameters", out var parameters))
             foreach (var id in Numbers(parameters, "0", "1", "6")) yield return id;
     }

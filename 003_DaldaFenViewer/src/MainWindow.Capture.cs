@@ -148,20 +148,20 @@ public partial class MainWindow
             {
                 using var document = JsonDocument.Parse(line);
                 var root = document.RootElement;
-                var format = Text(root, "format");
-                if (format is not ("albion-smart-pvp.login/v1" or "albion-smart-pvp.local-player/v1")) continue;
-                var eventFormat = Text(root, "format");
+                var format = Text(root, "type");
+                if (format is not ("local_login" or "local_player_rebound")) continue;
+                var eventFormat = Text(root, "type");
                 record.PlayerName = Text(root, "playerName") ?? record.PlayerName;
                 record.Server = ServerRegion.Display(Text(root, "server")) ?? record.Server;
                 // A local-player event always sets the entity id. A login event sets it only when
                 // no local-player event has been seen and no id is set yet, so the login id is
                 // used as a fallback.
-                if (eventFormat == "albion-smart-pvp.local-player/v1" && Number(root, "entityId", out var localEntityId))
+                if (eventFormat == "local_player_rebound" && Number(root, "entityId", out var localEntityId))
                 {
                     record.LocalEntityId = localEntityId;
                     foundLocalPlayer = true;
                 }
-                else if (eventFormat == "albion-smart-pvp.login/v1" && !foundLocalPlayer && !record.LocalEntityId.HasValue &&
+                else if (eventFormat == "local_login" && !foundLocalPlayer && !record.LocalEntityId.HasValue &&
                          Number(root, "entityId", out var loginEntityId))
                     record.LocalEntityId = loginEntityId;
             }

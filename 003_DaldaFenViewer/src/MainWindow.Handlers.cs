@@ -67,7 +67,7 @@ public partial class MainWindow : Window
             process.BeginOutputReadLine();
             captureProcess = process;
             predictiveCaptureActive = preferences.RecordPvpVideo && preferences.PredictiveVideo;
-            captureStatusTimer ??= new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Background, (_, _) => { if (activeCapture is { } running) RefreshActivePlayerBuild(running); }, Dispatcher);
+            captureStatusTimer ??= new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Background, (_, _) => { if (activeCapture is { } running) UpdateActiveCaptureDisplay(running); }, Dispatcher);
             captureStatusTimer.Start();
         }
         catch (Exception exception) when (exception is NotSupportedException or InvalidOperationException or System.ComponentModel.Win32Exception)

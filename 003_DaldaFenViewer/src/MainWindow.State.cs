@@ -85,6 +85,8 @@ public partial class MainWindow : Window
         RestoreSettings();
         NamePrivacy.Mode = preferences.EffectiveNamePrivacy;
         uiReady = true;
+        // Closing during a capture stops it first; CompleteCapture closes the window afterwards.
+        Closing += (_, e) => { if (activeCapture is null) return; e.Cancel = true; closeAfterCapture = true; StopCapture(this, new RoutedEventArgs()); };
         Closed += (_, _) => CleanupProbeReviewDirectories();
     }
 }
