@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
+using DaldaFen.FragmentVideo;
 
 /// <summary>
 /// The capture core's start: replays a probe file into a processed log, or runs the mode the
@@ -80,13 +81,36 @@ internal static class CaptureProgram
         ConsoleCancelEventHandler interrupt = (_, e) => { e.Cancel = true; stop.Cancel(); };
         Console.CancelKeyPress += interrupt;
         var probe = options.Mode == CaptureMode.Probe ? new ProbeLogWriter(options.Output!, Json) : options.ProbeOutput is { } probePath && options.Mode == CaptureMode.Log ? new ProbeLogWriter(probePath, Json) : null;
+        // The fight video comes from one recorder, predictive or passive, never also from the writer's own.
         var log = options.Mode == CaptureMode.Log
-            ? new DecodedLogWriter(options.Output!, Json, SpellCatalog.Load(options.AlbionFolder), ItemCatalog.Load(options.AlbionFolder), MapCatalog.Load(options.AlbionFolder), options.PvpVideoOutputDirectory, predictiveVideo: options.PredictiveVideo)
+            ? new DecodedLogWriter(options.Output!, Json, SpellCatalog.Load(options.AlbionFolder), ItemCatalog.Load(options.AlbionFolder), MapCatalog.Load(options.AlbionFolder), null, predictiveVideo: options.PredictiveVideo)
             : null;
         var backfill = options.Mode == CaptureMode.Backfill ? new KillLogBackfillWriter(options.Output!, options.LocalPlayerName!, Json) : null;
+        var rounds = new RoundGroups();
+        PredictivePvpRecorder? predictive = null;
+        PassivePvpRecorder? passive = null;
+        if (log is not null && options.PvpVideoOutputDirectory is { } pvpDirectory)
+        {
+            if (options.PredictiveVideo)
+            {
+                (log.PassiveVideoStarted, log.PassiveVideoEnded) = (rounds.Started, rounds.Ended);
+                predictive = new PredictivePvpRecorder(pvpDirectory, options.VideoTempDirectory ?? "", options.AlbionFolder ?? "",
+                    new PredictiveVideoOptions(options.PrePvpSeconds, options.PostPvpSeconds, options.KeepDisengagement, options.StartVideoAtEnemy),
+                    rounds.Get, options.StartVideoAtEnemy ? log.EarliestHostileVideoStart : null, ramMiB: options.VideoRamMiB);
+            }
+            else
+            {
+                passive = new PassivePvpRecorder(pvpDirectory, options.VideoTempDirectory ?? "", options.AlbionFolder, options.VideoRamMiB);
+                (log.PassiveVideoStarted, log.PassiveVideoEnded) = (passive.Start, passive.End);
+            }
+        }
+        SegmentedScreenVideoRecorder? session = null;
+        if (log is not null && options.VideoOutputDirectory is { } sessionDirectory)
+            try { session = new SegmentedScreenVideoRecorder(sessionDirectory, DateTimeOffset.UtcNow, "session", options.VideoSegmentSeconds); }
+            catch (Exception exception) when (exception is IOException or InvalidOperationException or TimeoutException or System.ComponentModel.Win32Exception) { Console.Error.WriteLine("Session video unavailable: " + exception.Message); }
         try
         {
-            var capture = Accept(probe, log, backfill, stop);
+            var capture = Accept(probe, log, backfill, stop, session);
             var stopFile = WatchStopFile(options.StopFile, stop.Token, stop);
             try
             {
@@ -103,12 +127,17 @@ internal static class CaptureProgram
             log?.Dispose();
             probe?.Dispose();
         }
-        if (log is not null && options.SessionManifest is { } manifest) WriteManifest(manifest, log);
+        predictive?.Dispose();
+        var segments = predictive?.SnapshotSaved() ?? passive?.Finish() ?? new Dictionary<long, PvpVideoSegment[]>();
+        foreach (var record in log?.PvpVideoRecords ?? [])
+            if (segments.TryGetValue(record.StartedAtUnixMs, out var saved) && saved.Length > 0) { record.Segments.AddRange(saved); record.Path ??= saved[0].Path; }
+        session?.Dispose();
+        if (log is not null && options.SessionManifest is { } manifest) WriteManifest(manifest, log, session?.Paths);
         return 0;
     }
 
     /// <summary>Each datagram becomes one Evidence row, decoded once and handed to every writer.</summary>
-    internal static Action<IPAddress, IPAddress, ushort, ushort, byte[], long?> Accept(ProbeLogWriter? probe, DecodedLogWriter? log, KillLogBackfillWriter? backfill, CancellationTokenSource stop) =>
+    internal static Action<IPAddress, IPAddress, ushort, ushort, byte[], long?> Accept(ProbeLogWriter? probe, DecodedLogWriter? log, KillLogBackfillWriter? backfill, CancellationTokenSource stop, SegmentedScreenVideoRecorder? session = null) =>
         (source, destination, sourcePort, destinationPort, payload, packetMicroseconds) =>
         {
             var row = Row(source, destination, sourcePort, destinationPort, payload, packetMicroseconds);
@@ -117,7 +146,27 @@ internal static class CaptureProgram
             log?.Accept(row, decoded);
             // Backfill stops at the first kill it writes.
             if (backfill is not null) lock (backfill) if (backfill.Accept(row, decoded)) stop.Cancel();
+            session?.Touch(row.CapturedAt);
         };
+
+    /// <summary>
+    /// The fights the writer has started and ended, as the predictive recorder asks for them: an
+    /// ended fight as the writer settled it, a running one from its start to now.
+    /// </summary>
+    internal sealed class RoundGroups
+    {
+        private readonly Dictionary<long, VideoRoundGroup?> groups = [];
+
+        public void Started(long at) { lock (groups) groups[at] = null; }
+
+        public void Ended(VideoRoundGroup group) { lock (groups) groups[group.StartMs] = group; }
+
+        public VideoRoundGroup[] Get(bool final)
+        {
+            lock (groups)
+                return groups.Select(pair => pair.Value ?? new VideoRoundGroup(pair.Key, [new TimeRange(pair.Key, Math.Max(pair.Key + 1, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()))], false)).ToArray();
+        }
+    }
 
     /// <summary>Cancels the capture when the stop file appears, polling until the capture ends.</summary>
     internal static async Task WatchStopFile(string? path, CancellationToken ended, CancellationTokenSource stop)

@@ -730,7 +730,7 @@ sealed class DecodedLogWriter : IDisposable {
             if (round.VideoStartedAtUnixMs is { } actualVideoStart)
                 Console.Error.WriteLine($"[lorrario] pvp_video_synchronized video={actualVideoStart} lag_ms={actualVideoStart - round.StartedAtUnixMs}");
             round.Path = completedPath; round.EndedAtUnixMs = endedAt.ToUnixTimeMilliseconds(); round.CompletionReason = reason;
-            if (predictiveVideo) {
+            if (predictiveVideo || PassiveVideoEnded is not null) {
                 // The predictive round ends at the first of the stop time and the result or last
                 // damage, but always at least 1 ms after its start. Example: start 1000, last
                 // damage 9000, stop 14000 gives 1000–9000. A damage end of 500 gives 1000–1001.

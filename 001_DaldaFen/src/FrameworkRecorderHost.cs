@@ -80,7 +80,7 @@ internal sealed class FrameworkRecorderHost : IDisposable
                     if (message.StartsWith("failed:", StringComparison.Ordinal))
                     {
                         // Drops the "failed:" prefix, so "failed:disk full" stores "disk full".
-                        Volatile.Write(ref failure, message[6..]);
+                        Volatile.Write(ref failure, message[7..]);
                         Console.Error.WriteLine("Framework recording failed: " + Failure);
                     }
                 }
@@ -104,7 +104,7 @@ internal sealed class FrameworkRecorderHost : IDisposable
             // Before "ready", first-frame lines are accepted and any other line aborts startup.
             if (!ReadFirstFrame(message))
                 throw new InvalidOperationException(message.StartsWith("failed:", StringComparison.Ordinal)
-                    ? message[6..]
+                    ? message[7..]
                     : "The isolated capture host reported an unexpected error: " + message + ".");
         }
         throw new InvalidOperationException("The isolated capture host exited before it was ready.");

@@ -33,6 +33,153 @@ internal sealed unsafe partial class NativeDisplayFrames : IDisposable
     private readonly bool gpu;
     private readonly int fps;
     private int[] sourceColumns, sourceRows;
+    private readonly int requestedHeight;
+    private long written;
+    internal const uint Nv12Format = 103, BgraFormat = 87;
+    private static readonly Guid DxgiDeviceId = new("54EC77FA-1377-44E6-8C32-88FD5F44C84C");
+    private static readonly Guid DxgiAccessId = new("A9B3D012-3DF2-4EE3-B8D1-8695F457D3C1");
+    private static readonly Guid CaptureInteropId = new("3628E81B-3CAC-4C60-B7F4-23CE0E0C3356");
+    private static readonly Guid CaptureItemId = new("79C3F95B-31F7-4EC2-A464-632EF5D30760");
+
+    /// <summary>
+    /// Starts capturing the window on a new Direct3D device. On the GPU path the video processor
+    /// scales and converts the frames; on the CPU path they are read back and converted here.
+    /// </summary>
+    public NativeDisplayFrames(AlbionCaptureWindow.Target target, int height, int fps, bool gpu)
+    {
+        this.gpu = gpu;
+        this.fps = fps;
+        requestedHeight = height;
+        staging = new nint[2];
+        pending = new long[2];
+        sourceColumns = sourceRows = [];
+        try
+        {
+            nint createdDevice, createdContext;
+            NativeMedia.Check(D3D11CreateDevice(0, 1, 0, gpu ? 0x20u | 0x800u : 0x20u, 0, 0, 7, out createdDevice, 0, out createdContext));
+            device = createdDevice;
+            context = createdContext;
+            var dxgi = NativeMedia.Query(device, DxgiDeviceId);
+            try
+            {
+                NativeMedia.Check(CreateDirect3D11DeviceFromDXGIDevice(dxgi, out var inspectable));
+                winrtDevice = WinRT.MarshalInterface<IDirect3DDevice>.FromAbi(inspectable);
+                NativeMedia.Release(inspectable);
+            }
+            finally { NativeMedia.Release(dxgi); }
+            captureItem = CreateItem(target.Window);
+            captureItem.Closed += OnCaptureClosed;
+            pool = Direct3D11CaptureFramePool.CreateFreeThreaded(winrtDevice, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, captureItem.Size);
+            session = pool.CreateCaptureSession(captureItem);
+            ConfigureSource(captureItem.Size);
+            session.StartCapture();
+        }
+        catch { Dispose(); throw; }
+    }
+
+    private static GraphicsCaptureItem CreateItem(nint window)
+    {
+        const string name = "Windows.Graphics.Capture.GraphicsCaptureItem";
+        NativeMedia.Check(WindowsCreateString(name, name.Length, out var className));
+        try
+        {
+            NativeMedia.Check(RoGetActivationFactory(className, CaptureInteropId, out var factory));
+            try
+            {
+                var id = CaptureItemId;
+                nint item;
+                NativeMedia.Check(((delegate* unmanaged[Stdcall]<nint, nint, Guid*, nint*, int>)NativeMedia.Slot(factory, 3))(factory, window, &id, &item));
+                try { return GraphicsCaptureItem.FromAbi(item); }
+                finally { NativeMedia.Release(item); }
+            }
+            finally { NativeMedia.Release(factory); }
+        }
+        finally { WindowsDeleteString(className); }
+    }
+
+    internal static nint CreateTexture(nint device, int width, int height, uint format, uint usage, uint bind, uint cpuAccess)
+    {
+        var description = new Texture { Width = (uint)width, Height = (uint)height, Mips = 1, ArraySize = 1, Format = format, SampleCount = 1, Usage = usage, Bind = bind, CpuAccess = cpuAccess };
+        nint texture;
+        NativeMedia.Check(((delegate* unmanaged[Stdcall]<nint, Texture*, nint, nint*, int>)NativeMedia.Slot(device, 5))(device, &description, 0, &texture));
+        return texture;
+    }
+
+    /// <summary>
+    /// Sizes the output for a new source size: the requested height at most, both sides even, the
+    /// source's aspect kept; the readback textures and the scaler follow.
+    /// </summary>
+    public void ConfigureSource(Windows.Graphics.SizeInt32 size)
+    {
+        sourceWidth = size.Width;
+        sourceHeight = size.Height;
+        Height = Math.Max(2, Math.Min(requestedHeight, sourceHeight) & ~1);
+        Width = Math.Max(2, (int)((long)sourceWidth * Height / sourceHeight) & ~1);
+        sourceColumns = Enumerable.Range(0, Width).Select(SourceColumn).ToArray();
+        sourceRows = Enumerable.Range(0, Height).Select(SourceRow).ToArray();
+        for (var i = 0; i < staging.Length; i++) { NativeMedia.Release(staging[i]); staging[i] = 0; pending[i] = 0; }
+        scaler?.Dispose();
+        scaler = null;
+        if (gpu) scaler = new D3DVideoScaler(device, context, sourceWidth, sourceHeight, Width, Height, fps);
+    }
+
+    /// <summary>
+    /// Copies the newest captured frame into the readback ring and fills the buffer with the
+    /// previous one as NV12, with its capture time in UTC ticks; false while none is ready.
+    /// </summary>
+    public bool ReadLatest(byte[] buffer, out long timestamp)
+    {
+        timestamp = 0;
+        using (var frame = TakeFrame())
+        {
+            if (frame is not null)
+            {
+                var slot = (int)(written++ % staging.Length);
+                if (staging[slot] == 0) staging[slot] = gpu ? CreateTexture(device, Width, Height, Nv12Format, 3, 0, 0x20000) : CreateTexture(device, sourceWidth, sourceHeight, BgraFormat, 3, 0, 0x20000);
+                var surface = WinRT.MarshalInterface<IDirect3DSurface>.FromManaged(frame.Surface);
+                try
+                {
+                    var access = NativeMedia.Query(surface, DxgiAccessId);
+                    try
+                    {
+                        var id = NativeMedia.Texture2DId;
+                        nint texture;
+                        NativeMedia.Check(((delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)NativeMedia.Slot(access, 3))(access, &id, &texture));
+                        try
+                        {
+                            if (gpu) { scaler!.Process(texture); CopyResource(staging[slot], scaler.Output); }
+                            else CopyResource(staging[slot], texture);
+                        }
+                        finally { NativeMedia.Release(texture); }
+                    }
+                    finally { NativeMedia.Release(access); }
+                }
+                finally { NativeMedia.Release(surface); }
+                // Frame times count on the performance counter; they become UTC by their age.
+                pending[slot] = DateTime.UtcNow.Ticks - (long)((Int128)System.Diagnostics.Stopwatch.GetTimestamp() * TimeSpan.TicksPerSecond / System.Diagnostics.Stopwatch.Frequency) + frame.SystemRelativeTime.Ticks;
+            }
+        }
+        // The ring holds the newest copy and the one before it; the older one has finished copying.
+        var ready = (int)(written % staging.Length);
+        if (pending[ready] == 0) return false;
+        Mapped mapped;
+        NativeMedia.Check(((delegate* unmanaged[Stdcall]<nint, nint, uint, int, uint, Mapped*, int>)NativeMedia.Slot(context, 14))(context, staging[ready], 0, 1, 0, &mapped));
+        try
+        {
+            var pixels = (byte*)mapped.Data;
+            if (!gpu) Convert(pixels, (int)mapped.RowPitch, buffer);
+            else
+                // NV12 readback: Height luma rows, then Height/2 interleaved chroma rows, each
+                // RowPitch apart.
+                for (var row = 0; row < Height * 3 / 2; row++) new ReadOnlySpan<byte>(pixels + (long)row * mapped.RowPitch, Width).CopyTo(buffer.AsSpan(row * Width, Width));
+        }
+        finally { ((delegate* unmanaged[Stdcall]<nint, nint, uint, void>)NativeMedia.Slot(context, 15))(context, staging[ready], 0); }
+        timestamp = pending[ready];
+        pending[ready] = 0;
+        return true;
+    }
+
+    private void CopyResource(nint target, nint source) => ((delegate* unmanaged[Stdcall]<nint, nint, nint, void>)NativeMedia.Slot(context, 47))(context, target, source);
 
     public nint Device => device;
     public int Width { get; private set; }

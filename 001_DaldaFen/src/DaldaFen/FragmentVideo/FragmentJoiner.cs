@@ -41,6 +41,80 @@ internal static partial class FragmentJoiner
         }
         finally { File.Delete(temporary); }
     }
+    /// <summary>
+    /// Copies one moof+mdat fragment file to the output with its sequence number and decode times
+    /// rewritten: from startTicks when it is given (at least 0), else continuing each track's
+    /// running clock; a track without a decode-time box gets one. A fragment whose video does not
+    /// start with a keyframe is written only as the continuation of a previous one.
+    /// </summary>
+    private static uint? Append(string path, long startTicks, Stream output, uint sequence, Dictionary<uint, Track> tracks, Dictionary<uint, ulong> clocks, uint? previousSequence)
+    {
+        using var input = File.OpenRead(path);
+        var moofHeader = ReadHeader(input);
+        if (moofHeader.Type != FourCc("moof") || moofHeader.Size > MaxMetadataBytes) throw new InvalidDataException("The fragment does not start with a movie fragment.");
+        var moof = new byte[(int)moofHeader.Size];
+        input.Position = 0;
+        input.ReadExactly(moof);
+        var dataHeader = ReadHeader(input);
+        var payloadStart = input.Position;
+        if (dataHeader.Type != FourCc("mdat") || moofHeader.Size + dataHeader.Size != input.Length) throw new InvalidDataException("Use an independent fragment initializer and media-segment files.");
+        var moofBox = One(Children(moof, 0, moof.Length), "moof");
+        var mfhd = One(Children(moof, moofBox.Body, moofBox.End), "mfhd");
+        Put32(moof, mfhd, mfhd.Body + 4, sequence);
+        var missing = new List<(Box Traf, ulong Decode)>();
+        var firstTrack = true;
+        foreach (var traf in Children(moof, moofBox.Body, moofBox.End).Where(box => box.Is("traf")))
+        {
+            var tfhd = One(Children(moof, traf.Body, traf.End), "tfhd");
+            if ((U32(moof, tfhd, tfhd.Body) & 0x000001) != 0) throw new InvalidDataException("A fragment with absolute data offsets cannot be moved.");
+            var patch = InspectTrack(moof, traf, tracks, firstTrack);
+            firstTrack = false;
+            var track = tracks[patch.TrackId];
+            if (track.Video && previousSequence is null && !IsSyncSample(track, patch.First, input, 0, 0, payloadStart, input.Length))
+                throw new InvalidDataException("The fragment does not start with a keyframe and continues no earlier fragment.");
+            var decode = startTicks >= 0 ? checked((ulong)Scale(startTicks, TimeSpan.TicksPerSecond, track.Timescale)) : clocks.GetValueOrDefault(patch.TrackId);
+            if (patch.Offset < 0) missing.Add((traf, decode));
+            else if (patch.Wide) BinaryPrimitives.WriteUInt64BigEndian(moof.AsSpan(patch.Offset, 8), decode);
+            else BinaryPrimitives.WriteUInt32BigEndian(moof.AsSpan(patch.Offset, 4), checked((uint)decode));
+            clocks[patch.TrackId] = checked(decode + patch.Duration);
+        }
+        if (missing.Count > 0) moof = InsertDecodeTimes(moof, moofBox, missing);
+        output.Write(moof);
+        input.Position = moofHeader.Size;
+        input.CopyTo(output);
+        return sequence;
+    }
+
+    /// <summary>
+    /// Adds a 64-bit decode-time box after each listed track header; the boxes around them grow,
+    /// and the sample data offsets, counted from the moof, move past the added bytes.
+    /// </summary>
+    private static byte[] InsertDecodeTimes(byte[] moof, Box moofBox, List<(Box Traf, ulong Decode)> missing)
+    {
+        var growth = 20 * missing.Count;
+        foreach (var traf in Children(moof, moofBox.Body, moofBox.End).Where(box => box.Is("traf")))
+            foreach (var run in Children(moof, traf.Body, traf.End).Where(box => box.Is("trun") && (U32(moof, box, box.Body) & 0x000001) != 0))
+                Put32(moof, run, run.Body + 8, unchecked(U32(moof, run, run.Body + 8) + (uint)growth));
+        var result = new List<byte>(moof.Length + growth);
+        var copied = 0;
+        foreach (var (traf, decode) in missing.OrderBy(item => item.Traf.Start))
+        {
+            var tfhd = One(Children(moof, traf.Body, traf.End), "tfhd");
+            Resize(moof, traf, 20);
+            result.AddRange(moof.AsSpan(copied, tfhd.End - copied));
+            var box = new byte[20];
+            BinaryPrimitives.WriteUInt32BigEndian(box, 20);
+            BinaryPrimitives.WriteUInt32BigEndian(box.AsSpan(4), FourCc("tfdt"));
+            BinaryPrimitives.WriteUInt32BigEndian(box.AsSpan(8), 0x01000000);
+            BinaryPrimitives.WriteUInt64BigEndian(box.AsSpan(12), decode);
+            result.AddRange(box);
+            copied = tfhd.End;
+        }
+        result.AddRange(moof.AsSpan(copied));
+        var grown = result.ToArray();
+        Resize(grown, moofBox, growth);
+        return grown;
+    }
     public static VideoClock InspectVideo(byte[] init, byte[] moof, Dictionary<uint, ulong> clocks, Stream media, long moofStart, long payloadStart, long payloadEnd)
         => InspectVideo(ReadTracks(init, One(Children(init, 0, init.Length), "moov")), moof, clocks, media, moofStart, moofStart, payloadStart, payloadEnd);
     private static VideoClock InspectVideo(Dictionary<uint, Track> tracks, byte[] moof, Dictionary<uint, ulong> clocks, Stream media, long moofStart, long originOffset, long payloadStart, long payloadEnd)
