@@ -25,8 +25,8 @@ internal sealed partial class PredictivePvpRecorder
             Directory.CreateDirectory(output);
             audio = OpenAudio();
             if (WaitForAlbionWindow() is not { } target) return;
-            var a = new MainState { gpu = true, fps = ReadSetting("DALDAFEN_VIDEO_FPS", 60, 10, 120), stats = Stopwatch.StartNew(), recorder = this };
-            b.screen = OpenDisplay(target, ReadSetting("DALDAFEN_VIDEO_HEIGHT", 1080, 360, 2160), a.fps, ref a.gpu);
+            var a = new MainState { gpu = true, fps = ReadSetting("ALBION_VIDEO_FPS", 60, 10, 120), stats = Stopwatch.StartNew(), recorder = this };
+            b.screen = OpenDisplay(target, ReadSetting("ALBION_VIDEO_HEIGHT", 1080, 360, 2160), a.fps, ref a.gpu);
             b.spool = new FragmentSpool(Path.Combine(privateTemp, "spool"), ramMiB);
             b.raw = b.spool.OpenNativeStream();
             var c = new AudioState { encodeAudio = audio is not null };

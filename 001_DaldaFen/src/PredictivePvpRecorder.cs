@@ -38,7 +38,7 @@ internal sealed partial class PredictivePvpRecorder : IDisposable {
         privateTemp = Path.Combine(root,
             $"{TempSpools.Prefix}{Environment.ProcessId}-{Guid.NewGuid():N}");
         thread = new Thread(Run) { IsBackground = true, Name = "Albion PvP recorder", Priority = ThreadPriority.BelowNormal };
-        thread.SetApartmentState(ApartmentState.MTA);
+        if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.MTA);
         thread.Start();
     }
 

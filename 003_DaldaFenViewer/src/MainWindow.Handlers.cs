@@ -59,6 +59,10 @@ public partial class MainWindow : Window
             var start = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
             start.ArgumentList.Add("--capture-core");
             foreach (var argument in CaptureArguments(record)) start.ArgumentList.Add(argument);
+            // The video settings with no switch reach the recorder through its environment.
+            start.Environment["ALBION_VIDEO_FPS"] = preferences.VideoFps.ToString(CultureInfo.InvariantCulture);
+            start.Environment["ALBION_VIDEO_HEIGHT"] = preferences.VideoHeight.ToString(CultureInfo.InvariantCulture);
+            if (!preferences.VideoAudio) start.Environment["ALBION_NO_AUDIO"] = "1";
             var process = new Process { StartInfo = start, EnableRaisingEvents = true };
             process.ErrorDataReceived += (_, line) => { if (!string.IsNullOrWhiteSpace(line.Data)) captureError = line.Data; };
             process.Exited += (_, _) => Dispatcher.BeginInvoke(() => { captureStatusTimer?.Stop(); CompleteCapture(record, process.ExitCode); });
