@@ -47,6 +47,7 @@ internal sealed unsafe partial class NativeDisplayFrames : IDisposable
     /// </summary>
     public NativeDisplayFrames(AlbionCaptureWindow.Target target, int height, int fps, bool gpu)
     {
+        if (!OperatingSystem.IsWindows()) throw new NotSupportedException("Window capture needs Windows.");
         this.gpu = gpu;
         this.fps = fps;
         requestedHeight = height;

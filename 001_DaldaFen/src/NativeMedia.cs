@@ -101,6 +101,7 @@ internal sealed unsafe partial class NativeMedia : IDisposable
     /// </summary>
     public NativeMedia(nint stream, nint device, int width, int height, int fps, bool gpu, bool audio)
     {
+        if (!OperatingSystem.IsWindows()) throw new NotSupportedException("Video encoding needs Windows.");
         Check(MFStartup(0x20070, 0));
         nint videoOut = 0, audioOut = 0, attributes = 0, input = 0;
         try
