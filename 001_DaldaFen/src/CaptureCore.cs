@@ -227,9 +227,10 @@ internal static class PhotonEvents
 
     public static bool TryCharacterIdentity(Decoded e, out long playerId, out string name, out int[] equipment)
     {
+        playerId = 0;
         name = e.P.GetValueOrDefault("1") as string ?? "";
         equipment = Integers(e.P.GetValueOrDefault("40")) ?? [];
-        return (playerId = 0) == 0 && e.Kind == "event" && e.Code == CharacterEvent && Long(e.P.GetValueOrDefault("0"), out playerId) && name.Length > 0 && equipment.Length >= 10;
+        return e.Kind == "event" && e.Code == CharacterEvent && Long(e.P.GetValueOrDefault("0"), out playerId) && name.Length > 0 && equipment.Length >= 10;
     }
 
     public static bool TryNewCharacterResourceState(Decoded e, out CharacterResourceState state)
@@ -250,8 +251,9 @@ internal static class PhotonEvents
 
     public static bool TryCharacterEquipmentChanged(Decoded e, out long id, out int[] equipment)
     {
+        id = 0;
         equipment = Integers(e.P.GetValueOrDefault("2")) ?? [];
-        return (id = 0) == 0 && e.Kind == "event" && e.Code == EquipmentChangedEvent && Long(e.P.GetValueOrDefault("0"), out id) && equipment.Length >= 10;
+        return e.Kind == "event" && e.Code == EquipmentChangedEvent && Long(e.P.GetValueOrDefault("0"), out id) && equipment.Length >= 10;
     }
 
     public static bool TryCharacterResourceState(Decoded e, out CharacterResourceState state)

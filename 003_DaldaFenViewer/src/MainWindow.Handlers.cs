@@ -36,7 +36,6 @@ public partial class MainWindow : Window
     private void OpenSettings(object sender, RoutedEventArgs e)
     {
         new SettingsWindow(settingsStore, captureLibrary, ClearVideo) { Owner = this }.ShowDialog();
-        restoringSettings = true;
         RestoreSettings();
         NamePrivacy.Mode = preferences.EffectiveNamePrivacy;
         RefreshHistoryItems();
