@@ -50,14 +50,8 @@ internal static partial class FragmentJoiner
     private static uint? Append(string path, long startTicks, Stream output, uint sequence, Dictionary<uint, Track> tracks, Dictionary<uint, ulong> clocks, uint? previousSequence)
     {
         using var input = File.OpenRead(path);
-        var moofHeader = ReadHeader(input);
-        if (moofHeader.Type != FourCc("moof") || moofHeader.Size > MaxMetadataBytes) throw new InvalidDataException("The fragment does not start with a movie fragment.");
-        var moof = new byte[(int)moofHeader.Size];
-        input.Position = 0;
-        input.ReadExactly(moof);
-        var dataHeader = ReadHeader(input);
-        var payloadStart = input.Position;
-        if (dataHeader.Type != FourCc("mdat") || moofHeader.Size + dataHeader.Size != input.Length) throw new InvalidDataException("Use an independent fragment initializer and media-segment files.");
+        var (moof, payloadStart) = ReadFragment(input);
+        var moofSize = moof.Length;
         var moofBox = One(Children(moof, 0, moof.Length), "moof");
         var mfhd = One(Children(moof, moofBox.Body, moofBox.End), "mfhd");
         Put32(moof, mfhd, mfhd.Body + 4, sequence);
@@ -80,7 +74,7 @@ internal static partial class FragmentJoiner
         }
         if (missing.Count > 0) moof = InsertDecodeTimes(moof, moofBox, missing);
         output.Write(moof);
-        input.Position = moofHeader.Size;
+        input.Position = moofSize;
         input.CopyTo(output);
         return sequence;
     }
@@ -585,9 +579,9 @@ internal static partial class FragmentJoiner
         edits.Add(edit);
     }
 
-    private static List<Packet> IndexPackets(SourceFragment source, Dictionary<uint, Track> tracks)
+    /// <summary>Reads a source's moof and returns it with the offset where its mdat payload starts.</summary>
+    private static (byte[] Moof, long PayloadStart) ReadFragment(Stream input)
     {
-        using var input = source.Open();
         var initHeader = ReadHeader(input);
         // A source must begin with a moof no larger than the metadata limit. Only that moof is
         // read into memory.
@@ -597,11 +591,17 @@ internal static partial class FragmentJoiner
         input.ReadExactly(init);
         var dataHeader = ReadHeader(input);
         var dataLength = dataHeader.Size;
-        var dataStart = input.Position;
         // The source must be exactly one moof followed by one mdat that runs to the end of the
         // stream.
         if (dataHeader.Type != FourCc("mdat") || initHeader.Size + dataLength != input.Length)
             throw new InvalidDataException("Use an independent fragment initializer and media-segment files.");
+        return (init, input.Position);
+    }
+
+    private static List<Packet> IndexPackets(SourceFragment source, Dictionary<uint, Track> tracks)
+    {
+        using var input = source.Open();
+        var (init, dataStart) = ReadFragment(input);
         var moof = One(Children(init, 0, init.Length), "moof");
         var packets = new List<Packet>();
         long searchOffset = 0;
