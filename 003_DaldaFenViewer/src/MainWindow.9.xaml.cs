@@ -34,10 +34,7 @@ public partial class MainWindow : Window
         if (activeCapture is not null && !reviewDuringVideoExport) return;
         CaptureWorkspace.Visibility = Visibility.Collapsed;
         ViewerWorkspace.Visibility = Visibility.Visible;
-        ViewerTabButton.Background = new SolidColorBrush(Color.FromRgb(24, 68, 62));
-        ViewerTabButton.BorderBrush = new SolidColorBrush(Color.FromRgb(112, 225, 203));
-        CaptureTabButton.Background = new SolidColorBrush(Color.FromRgb(37, 41, 49));
-        CaptureTabButton.BorderBrush = new SolidColorBrush(Color.FromRgb(75, 85, 99));
+        HighlightTab(ViewerTabButton, CaptureTabButton);
         if (pendingLatestCaptureId is not null)
         {
             // The pending id is cleared before any await so a second click cannot open the same

@@ -23,10 +23,15 @@ public partial class MainWindow : Window
     {
         ViewerWorkspace.Visibility = Visibility.Collapsed;
         CaptureWorkspace.Visibility = Visibility.Visible;
-        CaptureTabButton.Background = new SolidColorBrush(Color.FromRgb(24, 68, 62));
-        CaptureTabButton.BorderBrush = new SolidColorBrush(Color.FromRgb(112, 225, 203));
-        ViewerTabButton.Background = new SolidColorBrush(Color.FromRgb(37, 41, 49));
-        ViewerTabButton.BorderBrush = new SolidColorBrush(Color.FromRgb(75, 85, 99));
+        HighlightTab(CaptureTabButton, ViewerTabButton);
+    }
+
+    private static void HighlightTab(Button selected, Button other)
+    {
+        selected.Background = new SolidColorBrush(Color.FromRgb(24, 68, 62));
+        selected.BorderBrush = new SolidColorBrush(Color.FromRgb(112, 225, 203));
+        other.Background = new SolidColorBrush(Color.FromRgb(37, 41, 49));
+        other.BorderBrush = new SolidColorBrush(Color.FromRgb(75, 85, 99));
     }
 
     /// <summary>
