@@ -13,14 +13,16 @@ catch (Exception exception) { Console.WriteLine("failed:" + exception.Message); 
 
 static int Record(string path)
 {
-    const int fps = 30;
+    // The capture core's environment carries the viewer's video settings, read as the fight recorder reads them.
+    var fps = NativeMedia.ReadSetting("ALBION_VIDEO_FPS", 60, 10, 120);
+    var height = NativeMedia.VideoHeight();
     var target = AlbionCaptureWindow.Find(null) ?? throw new InvalidOperationException("No visible game window was found.");
     var gpu = true;
     NativeDisplayFrames screen;
-    try { screen = new NativeDisplayFrames(target, 1080, fps, true); }
-    catch (Exception exception) when (exception is COMException or NotSupportedException) { gpu = false; screen = new NativeDisplayFrames(target, 1080, fps, false); }
+    try { screen = new NativeDisplayFrames(target, height, fps, true); }
+    catch (Exception exception) when (exception is COMException or NotSupportedException) { gpu = false; screen = new NativeDisplayFrames(target, height, fps, false); }
     NativeLoopbackAudio? audio = null;
-    try { audio = new NativeLoopbackAudio(); }
+    try { if (Environment.GetEnvironmentVariable("ALBION_NO_AUDIO") != "1") audio = new NativeLoopbackAudio(); }
     catch (Exception exception) when (exception is COMException or NotSupportedException) { }
     using var file = new FragmentSpool.DiskComStream(path, false);
     var stream = Marshal.GetComInterfaceForObject<FragmentSpool.DiskComStream, IStream>(file);
@@ -40,6 +42,7 @@ static int Record(string path)
             {
                 first = true;
                 Console.WriteLine($"first-frame {(at - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerMillisecond}");
+                audio?.Discard();
                 clock.Restart();
             }
             if (first)

@@ -93,7 +93,8 @@ internal static class CaptureProgram
         {
             if (options.PredictiveVideo)
             {
-                (log.PassiveVideoStarted, log.PassiveVideoEnded) = (rounds.Started, rounds.Ended);
+                // The round just started is the writer's last record; its lead goes with the running group.
+                (log.PassiveVideoStarted, log.PassiveVideoEnded) = (at => rounds.Started(at, log.PvpVideoRecords[^1].VideoLeadStartMs), rounds.Ended);
                 predictive = new PredictivePvpRecorder(pvpDirectory, options.VideoTempDirectory ?? "", options.AlbionFolder ?? "",
                     new PredictiveVideoOptions(options.PrePvpSeconds, options.PostPvpSeconds, options.KeepDisengagement, options.StartVideoAtEnemy),
                     rounds.Get, options.StartVideoAtEnemy ? log.EarliestHostileVideoStart : null, ramMiB: options.VideoRamMiB);
@@ -128,12 +129,21 @@ internal static class CaptureProgram
             probe?.Dispose();
         }
         predictive?.Dispose();
-        var segments = predictive?.SnapshotSaved() ?? passive?.Finish() ?? new Dictionary<long, PvpVideoSegment[]>();
-        foreach (var record in log?.PvpVideoRecords ?? [])
-            if (segments.TryGetValue(record.StartedAtUnixMs, out var saved) && saved.Length > 0) { record.Segments.AddRange(saved); record.Path ??= saved[0].Path; }
+        AttachSegments(log?.PvpVideoRecords ?? [], predictive?.SnapshotSaved() ?? passive?.Finish() ?? new Dictionary<long, PvpVideoSegment[]>());
         session?.Dispose();
         if (log is not null && options.SessionManifest is { } manifest) WriteManifest(manifest, log, session?.Paths);
         return 0;
+    }
+
+    /// <summary>
+    /// The recorders save clips by round start. A merged record keeps every round's start in its
+    /// video rounds, so each round's clips join the record that round became part of, in start order.
+    /// </summary>
+    internal static void AttachSegments(IReadOnlyList<PvpVideoRecord> records, IReadOnlyDictionary<long, PvpVideoSegment[]> segments)
+    {
+        foreach (var record in records)
+            foreach (var round in record.VideoRounds)
+                if (segments.TryGetValue(round.StartMs, out var saved) && saved.Length > 0) { record.Segments.AddRange(saved); record.Path ??= saved[0].Path; }
     }
 
     /// <summary>Each datagram becomes one Evidence row, decoded once and handed to every writer.</summary>
@@ -155,16 +165,16 @@ internal static class CaptureProgram
     /// </summary>
     internal sealed class RoundGroups
     {
-        private readonly Dictionary<long, VideoRoundGroup?> groups = [];
+        private readonly Dictionary<long, VideoRoundGroup> groups = [];
 
-        public void Started(long at) { lock (groups) groups[at] = null; }
+        public void Started(long at, long? lead) { lock (groups) groups[at] = new(at, [], false, lead); }
 
         public void Ended(VideoRoundGroup group) { lock (groups) groups[group.StartMs] = group; }
 
         public VideoRoundGroup[] Get(bool final)
         {
             lock (groups)
-                return groups.Select(pair => pair.Value ?? new VideoRoundGroup(pair.Key, [new TimeRange(pair.Key, Math.Max(pair.Key + 1, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()))], false)).ToArray();
+                return groups.Values.Select(group => group.Settled ? group : group with { Rounds = [new TimeRange(group.StartMs, Math.Max(group.StartMs + 1, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()))] }).ToArray();
         }
     }
 

@@ -737,7 +737,7 @@ sealed class DecodedLogWriter : IDisposable {
                 var damageEnd = videoResultAt ?? videoLastDamageAt ?? endedAt.ToUnixTimeMilliseconds();
                 round.VideoRounds.Add(new(round.StartedAtUnixMs, Math.Max(round.StartedAtUnixMs + 1,
                     Math.Min(endedAt.ToUnixTimeMilliseconds(), damageEnd))));
-                PassiveVideoEnded?.Invoke(new(round.StartedAtUnixMs, round.VideoRounds.ToArray(), true));
+                PassiveVideoEnded?.Invoke(new(round.StartedAtUnixMs, round.VideoRounds.ToArray(), true, round.VideoLeadStartMs));
             }
             videoResultAt = videoLastDamageAt = null;
             corruptedFinish = new();

@@ -107,15 +107,19 @@ internal sealed unsafe partial class NativeDisplayFrames : IDisposable
     }
 
     /// <summary>
-    /// Sizes the output for a new source size: the requested height at most, both sides even, the
-    /// source's aspect kept; the readback textures and the scaler follow.
+    /// Takes a new source size. The first sizes the output: the requested height at most, both
+    /// sides even, the source's aspect kept. The encoder keeps that size, so later sources are
+    /// scaled to it; the readback textures and the scaler follow.
     /// </summary>
     public void ConfigureSource(Windows.Graphics.SizeInt32 size)
     {
         sourceWidth = size.Width;
         sourceHeight = size.Height;
-        Height = Math.Max(2, Math.Min(requestedHeight, sourceHeight) & ~1);
-        Width = Math.Max(2, (int)((long)sourceWidth * Height / sourceHeight) & ~1);
+        if (Height == 0)
+        {
+            Height = Math.Max(2, Math.Min(requestedHeight, sourceHeight) & ~1);
+            Width = Math.Max(2, (int)((long)sourceWidth * Height / sourceHeight) & ~1);
+        }
         sourceColumns = Enumerable.Range(0, Width).Select(SourceColumn).ToArray();
         sourceRows = Enumerable.Range(0, Height).Select(SourceRow).ToArray();
         for (var i = 0; i < staging.Length; i++) { NativeMedia.Release(staging[i]); staging[i] = 0; pending[i] = 0; }

@@ -93,6 +93,7 @@ internal sealed unsafe partial class NativeMedia : IDisposable
     private const string DisableThrottling = "08b845d8-2b74-4afe-9d53-be16d2d5ae4f";
     private static readonly Guid CodecApiId = new("901db4c7-31ce-41a2-85dc-8fa0bf41b8da");
     private static readonly Guid ForceKeyframe = new("398c1b98-8353-475a-9ef2-8f265d260345");
+    private static readonly Guid MultithreadId = new("9B7E4E00-342C-4106-A19F-4F2704F689F0");
     private const long KeyframeTicks = 2 * TimeSpan.TicksPerSecond;
 
     /// <summary>
@@ -116,6 +117,11 @@ internal sealed unsafe partial class NativeMedia : IDisposable
             Set32(attributes, DisableThrottling, 1);
             if (gpu)
             {
+                // The encoder uses the capture device from its own threads, so the device must be
+                // multithread protected before the manager shares it.
+                var multithread = Query(device, MultithreadId);
+                try { ((delegate* unmanaged[Stdcall]<nint, int, int>)Slot(multithread, 5))(multithread, 1); }
+                finally { Release(multithread); }
                 Check(MFCreateDXGIDeviceManager(out var token, out manager));
                 Check(((delegate* unmanaged[Stdcall]<nint, nint, uint, int>)Slot(manager, 7))(manager, device, token));
                 var key = new Guid(SinkWriterDeviceManager);
@@ -216,6 +222,16 @@ internal sealed unsafe partial class NativeMedia : IDisposable
         if (started || finalized) MFShutdown();
         started = false;
     }
+
+    internal static int ReadSetting(string name, int fallback, int min, int max) =>
+        int.TryParse(Environment.GetEnvironmentVariable(name), out int value)
+            ? Math.Clamp(value, min, max) : fallback;
+
+    /// <summary>
+    /// The height ALBION_VIDEO_HEIGHT asks for, 360 to 2160; 0 ("Original display") asks for the
+    /// game window's own height, which NativeDisplayFrames never exceeds.
+    /// </summary>
+    internal static int VideoHeight() => Environment.GetEnvironmentVariable("ALBION_VIDEO_HEIGHT") == "0" ? int.MaxValue : ReadSetting("ALBION_VIDEO_HEIGHT", 1080, 360, 2160);
 
     public static nint Slot(nint value, int method)
     {

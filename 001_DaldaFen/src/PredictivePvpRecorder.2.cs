@@ -6,35 +6,55 @@ internal sealed partial class PredictivePvpRecorder
     private readonly List<long> exportFloors = [];
 
     /// <summary>
-    /// The recorder thread: finds the game window, encodes its frames and the system sound into a
-    /// fragmented MP4 spool, exports each decided fight from the spool, and keeps the spool short.
-    /// On stop it finishes the stream, exports what is left and waits for every export.
+    /// The recorder thread: records the game window each time one is found, until stop; a closed
+    /// window ends one recording and the thread waits for the next. On stop it waits for every export.
     /// </summary>
     private void Run()
     {
         var root = Path.GetDirectoryName(privateTemp)!;
-        NativeLoopbackAudio? audio = null;
-        NativeMedia? media = null;
-        var b = new MediaState();
-        long mediaZeroUnixMs = 0;
         try
         {
             RemoveStaleSpools(root);
             Directory.CreateDirectory(privateTemp);
             File.WriteAllText(Path.Combine(privateTemp, TempSpools.Marker), TempSpools.Content);
             Directory.CreateDirectory(output);
+            for (var window = 0; !stopping.IsCancellationRequested && WaitForAlbionWindow() is { } target; window++)
+                Record(target, Path.Combine(privateTemp, $"spool-{window}"));
+        }
+        catch (Exception ex) { Console.Error.WriteLine($"PvP video recorder stopped: {ex.Message}"); }
+        finally
+        {
+            FinishExports();
+            try { if (Directory.Exists(privateTemp)) Directory.Delete(privateTemp, true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
+    /// <summary>
+    /// One window's recording: encodes its frames and the system sound into a fragmented MP4
+    /// spool, exports each decided fight from the spool, and keeps the spool short. When the
+    /// window closes or stop comes it finishes the stream, exports what is left and waits for
+    /// the exports before the spool goes.
+    /// </summary>
+    private void Record(AlbionCaptureWindow.Target target, string spoolFolder)
+    {
+        NativeLoopbackAudio? audio = null;
+        NativeMedia? media = null;
+        var b = new MediaState();
+        try
+        {
             audio = OpenAudio();
-            if (WaitForAlbionWindow() is not { } target) return;
-            var a = new MainState { gpu = true, fps = ReadSetting("ALBION_VIDEO_FPS", 60, 10, 120), stats = Stopwatch.StartNew(), recorder = this };
-            b.screen = OpenDisplay(target, ReadSetting("ALBION_VIDEO_HEIGHT", 1080, 360, 2160), a.fps, ref a.gpu);
-            b.spool = new FragmentSpool(Path.Combine(privateTemp, "spool"), ramMiB);
+            var a = new MainState { gpu = true, fps = NativeMedia.ReadSetting("ALBION_VIDEO_FPS", 60, 10, 120), stats = Stopwatch.StartNew(), recorder = this };
+            b.screen = OpenDisplay(target, NativeMedia.VideoHeight(), a.fps, ref a.gpu);
+            b.spool = new FragmentSpool(spoolFolder, ramMiB);
             b.raw = b.spool.OpenNativeStream();
             var c = new AudioState { encodeAudio = audio is not null };
             media = CreateMedia(ref a, ref b, ref c);
             var frame = new byte[b.screen.Width * b.screen.Height * 3 / 2];
             if (!WaitFirstFrame(b.screen, frame, out var firstFrameTicks)) return;
-            mediaZeroUnixMs = ToUnixMs(firstFrameTicks);
+            var mediaZeroUnixMs = ToUnixMs(firstFrameTicks);
             var frameTicks = TimeSpan.TicksPerSecond / a.fps;
+            audio?.Discard();
             var started = RawWallTicks();
             long slot = 0;
             var nextStats = TimeSpan.FromSeconds(5);
@@ -61,16 +81,14 @@ internal sealed partial class PredictivePvpRecorder
             b.spool.ReadAvailable(true);
             ExportDecided(b.spool, mediaZeroUnixMs, true);
         }
-        catch (Exception ex) { Console.Error.WriteLine($"PvP video recorder stopped: {ex.Message}"); }
         finally
         {
-            FinishExports();
+            try { Task.WaitAll([.. exports.Select(x => x.Task)]); }
+            catch (AggregateException ex) { Console.Error.WriteLine($"Gespeicherter Clip fehlgeschlagen: {ex}"); }
             media?.Dispose();
             b.screen?.Dispose();
             b.spool?.Dispose();
             audio?.Dispose();
-            try { if (Directory.Exists(privateTemp)) Directory.Delete(privateTemp, true); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
     }
 

@@ -150,9 +150,6 @@ internal sealed partial class PredictivePvpRecorder : IDisposable {
     /// Converts UTC ticks to Unix milliseconds; a value 10,000 ticks after the epoch gives 1.
     /// </summary>
     private static long ToUnixMs(long utcTicks) => (utcTicks - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerMillisecond;
-    private static int ReadSetting(string name, int fallback, int min, int max) =>
-        int.TryParse(Environment.GetEnvironmentVariable(name), out int value)
-            ? Math.Clamp(value, min, max) : fallback;
 
     private void PublishStats(ref MainState a) {
         string text = FormattableString.Invariant(
