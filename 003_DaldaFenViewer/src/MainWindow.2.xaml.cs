@@ -168,6 +168,7 @@ public partial class MainWindow : Window
         foreach (var cast in fight.Casts.Where(cast => PvpSkillFilter.IsPlayerFacing(cast.InternalName)))
         {
             var (player, targets) = StatusesAt(checkpoints, cast.TimestampUnixMs, selfId, enemies);
+            var build = fight.Players.FirstOrDefault(player => player.EntityId == cast.CasterId);
             var resources = cast.States.SelectMany(state => new[] { ("health", state.Health), ("energy", state.Energy), ("mount", state.Mount) }
                 .Where(resource => resource.Item2.Value is not null).Select(resource => new ResourceBarView(state.EntityId, resource.Item1, resource.Item2.Value, resource.Item2.Maximum))).ToArray();
             yield return new PvpCastRow(cast.TimestampUnixMs, cast.LastActivityTimestampUnixMs,
@@ -176,8 +177,10 @@ public partial class MainWindow : Window
                 cast.CasterId, cast.TargetId, cast.SpellIndex, resources, player, targets)
             {
                 Evidence = cast, Source = Name(cast.CasterId), Target = cast.TargetId is { } named ? Name(named) : null,
-                Slot = fight.Players.FirstOrDefault(build => build.EntityId == cast.CasterId)?.Equipment
-                    .FirstOrDefault(item => Text(item, "slot") is "potion" or "food" && string.Equals(Text(item, "spellInternalName"), cast.InternalName, StringComparison.OrdinalIgnoreCase)) is { ValueKind: JsonValueKind.Object } used ? Text(used, "slot") : null
+                Slot = build?.Equipment
+                    .FirstOrDefault(item => Text(item, "slot") is "potion" or "food" && string.Equals(Text(item, "spellInternalName"), cast.InternalName, StringComparison.OrdinalIgnoreCase)) is { ValueKind: JsonValueKind.Object } used ? Text(used, "slot") : null,
+                // The caster's selected skill of the same name carries the description.
+                Tooltip = StatusDescriptionFormatter.Tooltip(cast.Name, build?.SelectedSkills.FirstOrDefault(skill => string.Equals(Text(skill, "internalName"), cast.InternalName, StringComparison.OrdinalIgnoreCase)) is { ValueKind: JsonValueKind.Object } selected ? Text(selected, "englishDescription") : null)
             };
         }
     }

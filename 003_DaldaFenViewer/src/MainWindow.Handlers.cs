@@ -115,6 +115,8 @@ public partial class MainWindow : Window
     {
         if (activeCapture is null || captureStopping) return;
         captureStopping = true;
+        // The fight video is still exported after the stop, so the review may open meanwhile.
+        reviewDuringVideoExport = predictiveCaptureActive;
         SetCaptureState("Stopping");
         SetVideoProcessingSnackbar(predictiveCaptureActive);
         File.WriteAllText(StopFilePath(activeCapture), "");
