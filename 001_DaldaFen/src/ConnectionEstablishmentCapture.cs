@@ -10,7 +10,7 @@ internal sealed class ScreenVideoRecorder : IDisposable
 
 internal sealed class SegmentedScreenVideoRecorder : IDisposable
 {
-    private readonly string directory; private readonly string label; private readonly TimeSpan segmentLength; private ScreenVideoRecorder? current; private DateTimeOffset started; private readonly object gate = new();
+    private readonly string directory; private readonly string label; private readonly TimeSpan segmentLength; private ScreenVideoRecorder? current; private DateTimeOffset started; private bool disposed; private readonly object gate = new();
     /// <summary>
     /// Falls back to the last recorded segment path after disposal, and to an empty string only if
     /// no segment was ever started.
@@ -26,7 +26,7 @@ internal sealed class SegmentedScreenVideoRecorder : IDisposable
             // A segment rolls over only when a touch arrives at least segmentLength after its
             // start; with no touches the current file keeps growing. E.g. 1800 s segments started
             // at 10:00 roll on the first touch at or after 10:30.
-            if (now - started < segmentLength) return;
+            if (disposed || now - started < segmentLength) return;
             // The old segment is closed before the next one opens, so at most one recorder is live
             // at a time.
             current?.Dispose(); Start(now);
@@ -35,8 +35,7 @@ internal sealed class SegmentedScreenVideoRecorder : IDisposable
     private void Start(DateTimeOffset now)
     { started = now; current = new(directory, now, label); Paths.Add(current.Path); }
     /// <summary>
-    /// Disposal clears current, so later touches still check the time and may open a new segment
-    /// under the lock.
+    /// Disposal clears current, and later touches open no new segment.
     /// </summary>
-    public void Dispose() { lock (gate) { current?.Dispose(); current = null; } }
+    public void Dispose() { lock (gate) { current?.Dispose(); current = null; disposed = true; } }
 }

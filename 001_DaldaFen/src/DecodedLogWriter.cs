@@ -1052,8 +1052,8 @@ sealed class DecodedLogWriter : IDisposable {
     private int[]? CurrentLocalEquipment() {
         if (localPlayerId is { } id && playerEquipment.TryGetValue(id, out var cached)) return cached;
         // Falls back to the last loadout only when it belongs to the current local name.
-        if (latestLocalLoadout?.PlayerName != localPlayerName) return null;
-        return latestLocalLoadout.Equipment.Select(slot => slot.ItemIndex).ToArray();
+        if (latestLocalLoadout is not { } loadout || loadout.PlayerName != localPlayerName) return null;
+        return loadout.Equipment.Select(slot => slot.ItemIndex).ToArray();
     }
 
     private void InvalidateChangedLocalEquipment() {

@@ -61,15 +61,15 @@ internal sealed class LocalItemPowerTracker
         if (message.Kind != "response" || message.Code != 30 || !Integer(message.P, "0", out var objectId) ||
             objectId <= 0 || !Integer(message.P, "8", out var item) ||
             item <= 0 || item > int.MaxValue) return null;
-        // The field that holds the ornament string decides the layout: a string at key 3 puts it
-        // at 6, a string at key 6 puts it at 5, and a non-string key 3 rejects the message unless
-        // keys 4, 7 and 11 match the alternate shape.
+        // The field that holds the ornament string decides the layout: a string at key 3 or at
+        // key 6 puts it at 6, the alternate shape (keys 4, 7 and 11) puts it at 5, and a
+        // non-string key 3 rejects the message.
         int? indexField = message.P.GetValueOrDefault("3") is string ? 6 :
-            message.P.GetValueOrDefault("6") is string ? 5 :
+            message.P.GetValueOrDefault("6") is string ? 6 :
             message.P.ContainsKey("3") ? null :
             message.P.GetValueOrDefault("4") is IEnumerable current && current is not string &&
             message.P.GetValueOrDefault("7") is IEnumerable order && order is not string &&
-            Integer(message.P, "11", out var grantPower) && grantPower >= 0 ? 6 : null;
+            Integer(message.P, "11", out var grantPower) && grantPower >= 0 ? 5 : null;
         if (indexField == null) return null;
         var field = indexField.Value;
         // The index is read from the key after the ornament field, so field 6 reads key 7 and

@@ -30,6 +30,8 @@ internal sealed class PassivePvpRecorder
     public void Start(long at)
     {
         var round = new Round();
+        // An earlier round still running is ended here, so its recorder stops and is disposed.
+        _active?.End.TrySetResult();
         _active = round;
         _jobs[at] = Task.Run(async () =>
         {

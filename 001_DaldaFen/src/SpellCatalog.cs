@@ -119,7 +119,7 @@ internal sealed class SpellCatalog
                 // rather than picking one.
                 if (distinct.Length == 1) { name = distinct[0]; source = ja.ng.DO(); directDescriptionOnly++; }
             }
-            if (source == ja.ng.DN()) missing++;
+            if (name is null) missing++;
             // A later record with the same index overwrites an earlier one.
             entries[item.Index] = new SpellInfo(item.InternalName, name, item.DirectDescription, source);
         }

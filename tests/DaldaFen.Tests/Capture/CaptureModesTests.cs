@@ -63,8 +63,11 @@ public sealed class CaptureModesTests : IDisposable
         var accept = CaptureProgram.Accept(null, null, backfill, backfillStop);
         Feed(accept, [(0, Packet(Reliable(Event(149, (1, """{"Killer":"A","Victim":"B"}""")))))]);
         Assert.False(backfillStop.IsCancellationRequested);
-        Feed(accept, [(0, Packet(Reliable(Event(149, (1, """{"Killer":"A","Victim":"Me"}""")))))]);
+        // An average item power sent as null is written as null.
+        Feed(accept, [(0, Packet(Reliable(Event(149, (1, """{"Killer":"A","Victim":"Me","VictimAverageItemPower":null}""")))))]);
         Assert.True(backfillStop.IsCancellationRequested);
+        var victim = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "kill.json"))).RootElement.GetProperty("victim");
+        Assert.Equal(JsonValueKind.Null, victim.GetProperty("averageItemPower").ValueKind);
     }
 
     [Fact]

@@ -56,4 +56,18 @@ public sealed class FightVideoTests : IDisposable
         Assert.Equal([$"pvp-{Start + 1100}.mp4", $"pvp-{Start + 20_000}.mp4"], record.Segments.Select(segment => segment.Path));
         Assert.Equal($"pvp-{Start + 1100}.mp4", record.Path);
     }
+
+    [Fact]
+    public void PassiveRoundStartedAgainEndsTheEarlierRecorder()
+    {
+        var passive = new PassivePvpRecorder(Path.Combine(folder, "videos"), folder, null, 16);
+        passive.Start(Start);
+        passive.Start(Start + 5000);
+        passive.End(new(Start + 5000, [new(Start + 5000, Start + 6000)], true, null));
+
+        // Finish waits up to nine seconds for recorders still running.
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        passive.Finish();
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), $"a recorder was still running after {watch.Elapsed}");
+    }
 }

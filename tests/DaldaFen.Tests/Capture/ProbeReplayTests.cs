@@ -67,4 +67,24 @@ public sealed class ProbeReplayTests : IDisposable
         Assert.Equal([200L], review.OpponentIds);
         Assert.Equal("all hostile players player-died", review.Window.CompletionReason);
     }
+
+    [Fact]
+    public async Task ReplayReadsPacketsBeforeTheJoinAndEveryItemSnapshotShape()
+    {
+        // A hit arrives before any join, then item snapshots with the ornament at key 3, at key 6,
+        // and in the alternate shape.
+        var probe = WriteProbe(folder, [
+            (0, Packet(Reliable(Event(6, (0, 200), (1, -10f), (2, 990f), (6, 100), (7, (short)10))))),
+            (10, Packet(Reliable(Response(30, (0, 501L), (3, "Crafter"), (7, 3), (8, 1234))))),
+            (20, Packet(Reliable(Response(30, (0, 502L), (6, "Crafter"), (7, 4), (8, 1235))))),
+            (30, Packet(Reliable(Response(30, (0, 503L), (4, new[] { 1 }), (6, 2), (7, new[] { 3 }), (8, 1236), (11, 0))))),
+            .. Duel().Select(datagram => (datagram.At + 100, datagram.Payload))]);
+        var output = Path.Combine(folder, "combat.jsonl");
+
+        Assert.Equal(0, await CaptureProgram.RunAsync(["--reprocess-probe", probe, "--output", output]));
+
+        var items = Rows(output).Where(row => row.GetProperty("type").GetString() == "equipment_item_state").ToArray();
+        Assert.Equal([(501L, 3), (502L, 4), (503L, 2)], items.Select(row => (row.GetProperty("objectId").GetInt64(), row.GetProperty("quality").GetInt32())));
+        Assert.Equal("Killed", Assert.Single(FightReviewArchive.Read(output)!).Result);
+    }
 }

@@ -106,7 +106,7 @@ internal sealed class KillLogBackfillWriter
     private static double? Number(JsonElement root, string name)
     {
         return root.TryGetProperty(name, out var value) &&
-            value.TryGetDouble(out var number) ? number : null;
+            value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number) ? number : null;
     }
 
     private static long? ParseKillTimestamp(string? value)
