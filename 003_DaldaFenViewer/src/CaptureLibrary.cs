@@ -112,19 +112,25 @@ internal sealed class CaptureLibrary
         };
         // The index is read again here, after the folder exists, rather than reusing the earlier
         // read.
-        var records = Read();
-        records.Add(record);
-        Write(records);
+        lock (gate)
+        {
+            var records = Read();
+            records.Add(record);
+            Write(records);
+        }
         return record;
     }
 
     public void Update(CaptureRecord record)
     {
-        var records = Read();
-        var index = records.FindIndex(item => item.Id == record.Id);
-        if (index >= 0) records[index] = record;
-        else records.Add(record);
-        Write(records);
+        lock (gate)
+        {
+            var records = Read();
+            var index = records.FindIndex(item => item.Id == record.Id);
+            if (index >= 0) records[index] = record;
+            else records.Add(record);
+            Write(records);
+        }
     }
 
     public List<string> CopyAndMergeTo(string targetRoot)
@@ -329,9 +335,12 @@ internal sealed class CaptureLibrary
     {
         var selectedIds = selected.Select(record => record.Id).ToHashSet(StringComparer.Ordinal);
         if (selectedIds.Count == 0) return;
-        var records = Read();
-        foreach (var record in records.Where(record => selectedIds.Contains(record.Id))) DeleteCaptureFiles(record);
-        Write(records.Where(record => !selectedIds.Contains(record.Id)).ToList());
+        lock (gate)
+        {
+            var records = Read();
+            foreach (var record in records.Where(record => selectedIds.Contains(record.Id))) DeleteCaptureFiles(record);
+            Write(records.Where(record => !selectedIds.Contains(record.Id)).ToList());
+        }
     }
 
     public void RemoveFights(IEnumerable<PvpFightIndexEntry> selected)

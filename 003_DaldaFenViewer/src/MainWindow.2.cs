@@ -131,9 +131,8 @@ namespace DaldaFen.Viewer {
 
             for (int i = 0; i < Count; i++)
             {
-                double end = clips[i].MediaOffsetMs.HasValue
-                    ? clips[i].EndedAtUnixMs
-                    : clips[i].StartedAtUnixMs + Duration(i);
+                // The wall-clock end, as TimestampAt maps it, whatever the media length.
+                double end = clips[i].EndedAtUnixMs;
                 // Only the last clip includes its own end timestamp; earlier clips hand an exact
                 // boundary to the next clip.
                 if (timestamp < end || i == Count - 1 && timestamp == end)

@@ -353,8 +353,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            // Cached reviews and the parsed log belong to the previous file, so they are dropped
-            // before the new file is read.
+            // The events are read first, so a file whose events cannot be read leaves the previous
+            // file's state whole. Cached reviews and the parsed log belong to the previous file, so
+            // they are dropped before the new file is read.
+            var events = LoadEvents(path);
             ClearAiTimeline();
             fightReviews.Clear();
             currentFightReview = null;
@@ -363,7 +365,7 @@ public partial class MainWindow : Window
             foreach (var review in FightReviewArchive.Read(path) ?? Array.Empty<FightReview>())
                 fightReviews[ReviewKey(review.Window.StartedAtUnixMs, review.Window.EndedAtUnixMs, review.Window.LocalEntityId, review.Window.AllyEntityIds)] = review;
             consumableIcons = ConsumableIconCatalog.Load(AlbionFolder.Text.Trim());
-            allLoadedEvents = LoadEvents(path);
+            allLoadedEvents = events;
             // The path is set only after events load. If reading throws, the catch runs before
             // this line.
             logFilePath = path;

@@ -489,7 +489,9 @@ public partial class MainWindow
             ? dimensionsValue.EnumerateArray().Select(value => new AiDimension(
                 Text(value, "name") ?? "", L.T(Text(value, "detail"))))
                 .Select(dimension => dimension.Key == "selection" ? dimension with { SelectionScores = result }
-                    : dimension.Key is "skills_exchange" or "cast_timing" ? dimension with { ExchangeAspects = exchange } : dimension).ToArray()
+                    : dimension.Key is "skills_exchange" or "cast_timing" ? dimension with { ExchangeAspects = exchange }
+                    // The summary's rated aspects join the overall sections.
+                    : dimension.Key != "take_fight" ? dimension with { ExchangeAspects = summary } : dimension).ToArray()
             : [];
         // Cues are ordered by absolute timestamp, so a cue without a timestamp (0) sorts first. A
         // cue without a kind becomes "breathing".

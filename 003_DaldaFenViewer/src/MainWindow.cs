@@ -335,8 +335,9 @@ public partial class MainWindow : Window
         aiTimeline.Clear();
         aiTimeline.AddRange(report.Timeline);
         UpdateCoachTimelineMarkers();
-        // With no video start, a timestamp of 0 hides the overlay.
-        UpdateAiTimelineOverlay(videoStart > 0 ? videoStart + (long)Math.Round(Player.Position.TotalMilliseconds) : 0);
+        // The timestamp is taken as the playback clock takes it; with no video start, 0 hides the overlay.
+        var clip = virtualVideo?.FromMediaPosition(virtualClipIndex, Player.Position.TotalMilliseconds);
+        UpdateAiTimelineOverlay(clip is { } at ? virtualVideo!.TimestampAt(at.Index, at.Local) : videoStart > 0 ? videoStart + (long)Math.Round(Player.Position.TotalMilliseconds) : 0);
     }
 
     private void ShowCoachSnackbar(string message)

@@ -94,4 +94,19 @@ public sealed class CoachTests
         Assert.Null(ReleaseVersion.Parse("1.2"));
         Assert.Null(ReleaseVersion.Parse("v1.2.0"));
     }
+
+    [Fact]
+    public void VideoTimelineSeeksATimestampIntoTheClipThatHoldsIt()
+    {
+        const long Start = 1_700_000_000_000;
+        // The first clip spans 10 s of the fight in 5 s of media.
+        var timeline = new VirtualVideoTimeline([
+            new PvpVideoSegmentInfo { Path = "a.mp4", StartedAtUnixMs = Start, EndedAtUnixMs = Start + 10_000 },
+            new PvpVideoSegmentInfo { Path = "b.mp4", StartedAtUnixMs = Start + 10_000, EndedAtUnixMs = Start + 20_000 }]);
+        timeline.SetDuration(0, 5000);
+
+        Assert.Equal((0, 4000d), timeline.AtTimestamp(Start + 8000));
+        Assert.Equal(Start + 8000, timeline.TimestampAt(0, 4000));
+        Assert.Equal((1, 0d), timeline.AtTimestamp(Start + 10_000));
+    }
 }
