@@ -123,6 +123,8 @@ public sealed class LocalGameIcons : IDisposable
         string path = PathFor(kind, name, quality);
         if (File.Exists(path)) { return Task.FromResult(true); }
         if (disposed || dataRoot is null || unavailable.ContainsKey(path)) { return Task.FromResult(false); }
+        // A finished render whose file has since gone is dropped, so the icon is rendered again.
+        if (pending.TryGetValue(path, out Task<bool>? earlier) && earlier.IsCompleted) { pending.TryRemove(KeyValuePair.Create(path, earlier)); }
         return pending.GetOrAdd(path, _ => Task.Run(async () =>
         {
             // Every render is serialized by the gate, since atlas and catalog are shared and
