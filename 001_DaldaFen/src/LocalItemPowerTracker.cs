@@ -64,8 +64,7 @@ internal sealed class LocalItemPowerTracker
         // The field that holds the ornament string decides the layout: a string at key 3 or at
         // key 6 puts it at 6, the alternate shape (keys 4, 7 and 11) puts it at 5, and a
         // non-string key 3 rejects the message.
-        int? indexField = message.P.GetValueOrDefault("3") is string ? 6 :
-            message.P.GetValueOrDefault("6") is string ? 6 :
+        int? indexField = message.P.GetValueOrDefault("3") is string || message.P.GetValueOrDefault("6") is string ? 6 :
             message.P.ContainsKey("3") ? null :
             message.P.GetValueOrDefault("4") is IEnumerable current && current is not string &&
             message.P.GetValueOrDefault("7") is IEnumerable order && order is not string &&

@@ -355,7 +355,7 @@ public partial class MainWindow : Window
         {
             // The events are read first, so a file whose events cannot be read leaves the previous
             // file's state whole. Cached reviews and the parsed log belong to the previous file, so
-            // they are dropped before the new file is read.
+            // they are dropped before the new fight log is read.
             var events = LoadEvents(path);
             ClearAiTimeline();
             fightReviews.Clear();
