@@ -7,7 +7,7 @@ namespace DaldaFen.FightCore;
 internal static class DataConstants
 {
     public const string TypeKey = "type";
-    public const string PayloadKey = "fields";
+    public const string FieldsKey = "fields";
     public const string ResourceUpdateType = "player_resource_state";
     public const string MountUpdateType = "mount_resource";
     public const string RootIdKey = "entityId";
@@ -19,14 +19,14 @@ internal static class DataConstants
     // Mount rows carry the mount's reading as energy.
     public const string MountHealthKey = "energy";
     public const string MountHealthMaxKey = "maxEnergy";
-    public const string ParametersKey = "eventName";
-    public const string HealthChangeCode = FightSchema.NoFameHealth;
-    public const string HealthChangeAltCode = FightSchema.RawDamage;
+    public const string EventNameKey = "eventName";
+    public const string HealthChangeCode = FightSchema.HealthUpdate;
+    public const string HealthChangeAltCode = FightSchema.HealthUpdates;
     public const string HealthEventValueKey = "NewHealth";
     public const string HealthEventChangeKey = "Change";
     public const string EnergyChangeCode = "energy_update";
     public const string EnergyEventValueKey = "NewEnergy";
     public const string EnergyEventChangeKey = "Change";
-    public const string StaleLocalResourceTimestamp = "not-observed";
+    public const string NotObservedResource = "not-observed";
     public const string ObservedResource = "observed";
 }

@@ -30,7 +30,7 @@ public static class FightReviewEngine
         var epoch = log.Rows.LastOrDefault(row => row.At <= window.StartedAtUnixMs)?.Epoch ?? 0;
         var history = log.Rows.Where(row => row.Epoch == epoch && row.At <= window.EndedAtUnixMs).ToArray();
         var observed = history
-            .Where(row => Json.Text(row.Root, FightSchema.Event) is FightSchema.MemberChanged or FightSchema.MemberObserved or FightSchema.MemberRemoved && Json.Long(row.Root, FightSchema.EntityId) > 0)
+            .Where(row => Json.Text(row.Root, FightSchema.Event) is FightSchema.LocalPlayerRebound or FightSchema.PlayerObserved or FightSchema.PlayerRemoved && Json.Long(row.Root, FightSchema.EntityId) > 0)
             .GroupBy(row => Json.Long(row.Root, FightSchema.EntityId)!.Value)
             .ToDictionary(group => group.Key, group => group.ToArray());
         // The local entity counts as known even if it was never seen in a member event, so it is
@@ -39,10 +39,10 @@ public static class FightReviewEngine
         // Allies count only if they were seen in a member event; the local entity is always
         // friendly.
         var friendly = window.AllyEntityIds.Where(known.Contains).Append(window.LocalEntityId).ToHashSet();
-        var opening = history.LastOrDefault(row => row.At <= window.StartedAtUnixMs && Json.Text(row.Root, FightSchema.Event) == FightSchema.Battleground);
+        var opening = history.LastOrDefault(row => row.At <= window.StartedAtUnixMs && Json.Text(row.Root, FightSchema.Event) == FightSchema.PartyState);
         if (opening is not null)
         {
-            var openingTeam = Json.Array(opening.Root, FightSchema.Team).Select(member => Json.Long(member, FightSchema.EntityId)).OfType<long>().Where(known.Contains).ToArray();
+            var openingTeam = Json.Array(opening.Root, FightSchema.Players).Select(member => Json.Long(member, FightSchema.EntityId)).OfType<long>().Where(known.Contains).ToArray();
             // The opening team is merged into the friendly set only when it contains the local
             // entity, so a roster for the other side never turns opponents into allies.
             if (openingTeam.Contains(window.LocalEntityId))
@@ -61,27 +61,27 @@ public static class FightReviewEngine
             var root = row.Root;
             // A kill edge needs two distinct known entities and a negative cumulative value; a
             // death is recorded only when the total value is also at or below zero, or is missing.
-            if (IsHealth(root) && root.TryGetProperty(FightSchema.KillFame, out var killFame) && Json.Long(killFame, FightSchema.VictimId) is { } victim && Json.Long(killFame, FightSchema.KillerId) is { } killer && victim != killer && known.Contains(victim) && known.Contains(killer) && Json.Number(killFame, FightSchema.CumulativeFame) is < 0)
+            if (IsHealth(root) && root.TryGetProperty(FightSchema.Fields, out var kill) && Json.Long(kill, FightSchema.VictimId) is { } victim && Json.Long(kill, FightSchema.KillerId) is { } killer && victim != killer && known.Contains(victim) && known.Contains(killer) && Json.Number(kill, FightSchema.Change) is < 0)
             {
                 edges.Add(new(row.At, killer, victim));
-                finish.Observe(row.At, victim, killer, Json.Number(killFame, FightSchema.CumulativeFame), Json.Number(killFame, FightSchema.TotalFame));
-                if ((Json.Number(killFame, FightSchema.TotalFame) ?? 1) <= 0)
+                finish.Observe(row.At, victim, killer, Json.Number(kill, FightSchema.Change), Json.Number(kill, FightSchema.NewHealth));
+                if ((Json.Number(kill, FightSchema.NewHealth) ?? 1) <= 0)
                     deaths[victim] = new(row.At, victim, killer);
             }
-            else if (IsHealth(root) && root.TryGetProperty(FightSchema.KillFame, out var projection) && Json.Long(projection, FightSchema.VictimId) is { } directVictim && Json.Number(projection, FightSchema.TotalFame) is { } directFame)
+            else if (IsHealth(root) && root.TryGetProperty(FightSchema.Fields, out var reading) && Json.Long(reading, FightSchema.VictimId) is { } directVictim && Json.Number(reading, FightSchema.NewHealth) is { } directFame)
                 finish.Observe(row.At, directVictim, null, null, directFame);
 
             // This single-fighter rule fires only when the local entity has exactly one opponent
             // so far in the edges. The knockdown caster must be the local entity or that opponent.
             // TryAdd keeps any death already recorded for the resolved entity.
-            if (friendly.Count == 1 && Json.Long(root, FightSchema.MsgType) == 19 && Json.Text(root, FightSchema.InternalName) == FightSchema.Knockdown && root.TryGetProperty(FightSchema.KillFame, out var solo) && Json.Long(solo, FightSchema.CasterId) is { } soloVictim)
+            if (friendly.Count == 1 && Json.Long(root, FightSchema.EventCode) == 19 && Json.Text(root, FightSchema.InternalName) == FightSchema.Knockdown && root.TryGetProperty(FightSchema.Fields, out var knockdown) && Json.Long(knockdown, FightSchema.CasterId) is { } soloVictim)
             {
                 var opponents = edges.Where(edge => edge.SourceId == window.LocalEntityId || edge.TargetId == window.LocalEntityId).Select(edge => edge.SourceId == window.LocalEntityId ? edge.TargetId : edge.SourceId).Distinct().Take(2).ToArray();
                 if (opponents.Length == 1 && (soloVictim == window.LocalEntityId || soloVictim == opponents[0]) && finish.Resolve(row.At, window.LocalEntityId, opponents[0]) is { } resolved)
                     deaths.TryAdd(resolved.Item1, new CombatDeath(row.At, resolved.Item1, resolved.Item2));
             }
 
-            if (Json.Text(root, FightSchema.Event) == FightSchema.FameMessage && Json.Long(root, FightSchema.EntityId) is { } deathVictim && known.Contains(deathVictim))
+            if (Json.Text(root, FightSchema.Event) == FightSchema.Death && Json.Long(root, FightSchema.EntityId) is { } deathVictim && known.Contains(deathVictim))
             {
                 var killerId = Json.Long(root, FightSchema.KillerId);
                 // A killer that is unknown or equal to the victim is dropped to null; the death is
@@ -93,9 +93,9 @@ public static class FightReviewEngine
                 deaths[deathVictim] = new(row.At, deathVictim, killerId);
                 // Only deaths of the timeout type survive the removal below for entities that also
                 // appear in the kill feed.
-                if (Json.Text(root, FightSchema.DeathType) == FightSchema.Timeout) explicitDeaths.Add(deathVictim);
+                if (Json.Text(root, FightSchema.EventType) == FightSchema.DeathCompletion) explicitDeaths.Add(deathVictim);
             }
-            if (Json.Text(root, FightSchema.Event) == FightSchema.KillFeed && Json.Long(root, FightSchema.EntityId) is { } victimId && known.Contains(victimId))
+            if (Json.Text(root, FightSchema.Event) == FightSchema.Downed && Json.Long(root, FightSchema.EntityId) is { } victimId && known.Contains(victimId))
             {
                 var feedKiller = Json.Long(root, FightSchema.KillerId);
                 if (feedKiller is not { } feedKillerId || !known.Contains(feedKillerId) || feedKillerId == victimId) feedKiller = null;
@@ -145,15 +145,15 @@ public static class FightReviewEngine
         foreach (var row in history.Where(row => row.At >= Math.Max(0, window.StartedAtUnixMs - 2000)))
         {
             var root = row.Root;
-            if (Json.Text(root, FightSchema.EventType) is FightSchema.Casting or FightSchema.PowerCasting or FightSchema.Cancel && root.TryGetProperty(FightSchema.KillFame, out var beginning) && Json.Long(beginning, FightSchema.CasterId) is { } caster && participants.Contains(caster))
+            if (Json.Text(root, FightSchema.EventType) is FightSchema.CastStart or FightSchema.CastSpell or FightSchema.ChannelingEnded && root.TryGetProperty(FightSchema.Fields, out var fields) && Json.Long(fields, FightSchema.CasterId) is { } caster && participants.Contains(caster))
             {
-                var spell = Json.Spell(beginning, FightSchema.SpellIndex);
+                var spell = Json.Spell(fields, FightSchema.SpellIndex);
                 var name = Json.Text(root, FightSchema.CastName);
                 var internalName = Json.Text(root, FightSchema.InternalName);
-                var target = Json.Long(beginning, FightSchema.PrimaryTargetId);
+                var target = Json.Long(fields, FightSchema.PrimaryTargetId);
                 if (target is { } value && !participants.Contains(value)) target = null;
-                var isStart = Json.Text(root, FightSchema.EventType) == FightSchema.Casting;
-                var ability = Json.Long(beginning, FightSchema.AbilityId);
+                var isStart = Json.Text(root, FightSchema.EventType) == FightSchema.CastStart;
+                var ability = Json.Long(fields, FightSchema.AbilityId);
                 // Rows for the same spell from one caster within 2000 ms merge into one cast. A
                 // second start row never merges into a cast that already has a start. Ability or
                 // target must agree when both sides have one.
@@ -174,9 +174,9 @@ public static class FightReviewEngine
         foreach (var row in rows)
         {
             var root = row.Root;
-            if (IsHealth(root) && root.TryGetProperty(FightSchema.KillFame, out var health) && Json.Long(health, FightSchema.KillerId) is { } actor && Json.Long(health, FightSchema.VictimId) is { } target && participants.Contains(target) && Json.Number(health, FightSchema.CumulativeFame) is { } amount && amount != 0)
+            if (IsHealth(root) && root.TryGetProperty(FightSchema.Fields, out var fields) && Json.Long(fields, FightSchema.KillerId) is { } actor && Json.Long(fields, FightSchema.VictimId) is { } target && participants.Contains(target) && Json.Number(fields, FightSchema.Change) is { } amount && amount != 0)
             {
-                var spell = Json.Spell(health, FightSchema.EffectSpellIndex);
+                var spell = Json.Spell(fields, FightSchema.EffectSpellIndex);
                 var internalName = Json.Text(root, FightSchema.InternalName);
                 var name = Json.Text(root, FightSchema.CastName);
                 // An effect is matched to the nearest cast by that actor within 6000 ms either
@@ -192,7 +192,7 @@ public static class FightReviewEngine
                     : exactMatch is not null ? FightSchema.Exact : FightSchema.Ambiguous;
                 // Negative amounts are damage and positive ones are heals, stored as magnitudes,
                 // so -120 becomes Damage 120.
-                var effect = new FightEffect(row.Evidence, actor, target, amount < 0 ? FightSchema.Damage : FightSchema.Heal, Math.Abs(amount), spell, Json.Number(health, FightSchema.TotalFame), assignment);
+                var effect = new FightEffect(row.Evidence, actor, target, amount < 0 ? FightSchema.Damage : FightSchema.Heal, Math.Abs(amount), spell, Json.Number(fields, FightSchema.NewHealth), assignment);
                 effects.Add(effect);
                 // Effects from actors outside the participants are still listed, but they never
                 // create or extend a cast.
@@ -217,11 +217,11 @@ public static class FightReviewEngine
         foreach (var row in rows)
         {
             var root = row.Root;
-            if (Json.Text(root, FightSchema.EventType) != FightSchema.TtfUpdate
-                || !root.TryGetProperty(FightSchema.KillFame, out var domain)
-                || Json.Long(domain, FightSchema.VictimId) is not { } shieldOwner
+            if (Json.Text(root, FightSchema.EventType) != FightSchema.ShieldUpdate
+                || !root.TryGetProperty(FightSchema.Fields, out var fields)
+                || Json.Long(fields, FightSchema.VictimId) is not { } shieldOwner
                 || !participants.Contains(shieldOwner)
-                || Json.Number(domain, FightSchema.Amount) is not { } shieldAmount
+                || Json.Number(fields, FightSchema.Amount) is not { } shieldAmount
                 || !(shieldAmount > 0))
                 continue;
             // A shield goes to the owner's own cast from the last 1000 ms, preferring non-passive
@@ -315,7 +315,7 @@ public static class FightReviewEngine
             var attackers = edges.Where(edge => edge.TargetId == self).Select(edge => edge.SourceId).Distinct().ToArray();
             // A pairwise loss needs at least two attackers who never exchanged an edge with each
             // other.
-            if (attackers.Length >= 2 && attackers.All(a => attackers.Where(b => b != a).All(b => !PairMap(a, b))))
+            if (attackers.Length >= 2 && attackers.All(a => attackers.Where(b => b != a).All(b => !Fought(a, b))))
                 return FightSchema.LostPairwise;
             return FightSchema.Insufficient;
         }
@@ -325,9 +325,9 @@ public static class FightReviewEngine
         if (kills.Any(kill => edges.Any(e => e.TimestampUnixMs < kill.TimestampUnixMs && FightReviewEngine.Involves(e, kill.PlayerId) && !FightReviewEngine.Involves(e, self))))
             return FightSchema.WonConflict;
         if (kills.Length == 1)
-            return edges.Where(edge => edge.TargetId == kills[0].PlayerId && edge.SourceId != self).Any(edge => !PairMap(self, edge.SourceId)) ? FightSchema.WonPairwise : FightSchema.InsufficientPair;
-        return kills.All(a => kills.Where(b => b.PlayerId != a.PlayerId).All(b => !PairMap(a.PlayerId, b.PlayerId))) ? FightSchema.WonTeam : FightSchema.WonTeamConflict;
-        bool PairMap(long a, long b) => edges.Any(edge => edge.SourceId == a && edge.TargetId == b || edge.SourceId == b && edge.TargetId == a);
+            return edges.Where(edge => edge.TargetId == kills[0].PlayerId && edge.SourceId != self).Any(edge => !Fought(self, edge.SourceId)) ? FightSchema.WonPairwise : FightSchema.InsufficientPair;
+        return kills.All(a => kills.Where(b => b.PlayerId != a.PlayerId).All(b => !Fought(a.PlayerId, b.PlayerId))) ? FightSchema.WonTeam : FightSchema.WonTeamConflict;
+        bool Fought(long a, long b) => edges.Any(edge => edge.SourceId == a && edge.TargetId == b || edge.SourceId == b && edge.TargetId == a);
     }
 
     internal static bool Involves(CombatEdge e, long id) => e.SourceId == id || e.TargetId == id;
@@ -335,7 +335,7 @@ public static class FightReviewEngine
     static bool IsHealth(JsonElement root)
     {
         var type = Json.Text(root, FightSchema.EventType);
-        return type is FightSchema.NoFameHealth or FightSchema.RawDamage;
+        return type is FightSchema.HealthUpdate or FightSchema.HealthUpdates;
     }
 
     static bool IsPassive(string? name) => name?.StartsWith(FightSchema.PassivePrefix, StringComparison.OrdinalIgnoreCase) ?? false;
@@ -349,20 +349,20 @@ public static class FightReviewEngine
     /// </summary>
     static BuildEvidence BuildFor(FightLog.Row[] packets, FightLog.Row[] changes, long id, long start)
     {
-        var observation = changes.LastOrDefault(row => row.At <= start && Json.Array(row.Root, FightSchema.Loadout).Any(item => Json.Long(item, FightSchema.ItemId) > 0));
+        var observation = changes.LastOrDefault(row => row.At <= start && Json.Array(row.Root, FightSchema.Equipment).Any(item => Json.Long(item, FightSchema.ItemId) > 0));
         var latest = changes.LastOrDefault(row => row.At <= start);
-        var latepacket = packets.LastOrDefault(row => Json.Text(row.Root, FightSchema.Event) == FightSchema.GuildChanged && Json.Long(row.Root, FightSchema.EntityId) == id && Json.Text(row.Root, FightSchema.Guild) is { } guild && guild != FightSchema.ObservedGuild && !guild.StartsWith("unknown-", StringComparison.Ordinal));
-        var origin = latepacket?.Root is { } gearRoot ? Json.Text(gearRoot, FightSchema.Guild) : null;
-        origin ??= latest?.Root is { } changeRoot ? Json.Text(changeRoot, FightSchema.Guild) : null;
-        origin ??= $"unknown-{id}";
-        origin = origin == FightSchema.ObservedGuild ? "member-observed-clean" : origin;
-        var healthPackets = packets.Where(row =>
-            Json.Text(row.Root, FightSchema.Event) == FightSchema.ObservationArchive && Json.Long(row.Root, FightSchema.EntityId) == id &&
-            Json.Number(row.Root, FightSchema.HealthHp) > 0).ToArray();
-        // The latest health before the start is preferred; failing that, the first health reading
+        var revealed = packets.LastOrDefault(row => Json.Text(row.Root, FightSchema.Event) == FightSchema.PlayerRevealed && Json.Long(row.Root, FightSchema.EntityId) == id && Json.Text(row.Root, FightSchema.PlayerName) is { } guild && guild != FightSchema.HiddenPlayerName && !guild.StartsWith("unknown-", StringComparison.Ordinal));
+        var name = revealed?.Root is { } revealedRoot ? Json.Text(revealedRoot, FightSchema.PlayerName) : null;
+        name ??= latest?.Root is { } latestRoot ? Json.Text(latestRoot, FightSchema.PlayerName) : null;
+        name ??= $"unknown-{id}";
+        name = name == FightSchema.HiddenPlayerName ? "member-observed-clean" : name;
+        var itemPowerRows = packets.Where(row =>
+            Json.Text(row.Root, FightSchema.Event) == FightSchema.ObservedItemPower && Json.Long(row.Root, FightSchema.EntityId) == id &&
+            Json.Number(row.Root, FightSchema.ItemPower) > 0).ToArray();
+        // The latest item power before the start is preferred; failing that, the first reading
         // after it.
-        var healthPacket = healthPackets.LastOrDefault(row => row.At <= start) ?? healthPackets.FirstOrDefault();
-        var loadout = observation?.Root is { } root ? Json.Array(root, FightSchema.Loadout) : [];
+        var itemPowerRow = itemPowerRows.LastOrDefault(row => row.At <= start) ?? itemPowerRows.FirstOrDefault();
+        var loadout = observation?.Root is { } root ? Json.Array(root, FightSchema.Equipment) : [];
         var observedSlots = loadout.Where(item => Json.Text(item, FightSchema.Slot) is not null).ToDictionary(item => Json.Text(item, FightSchema.Slot)!, item => item);
         var sources = observation is null
             ? new Dictionary<string, EvidenceRef>()
@@ -374,7 +374,7 @@ public static class FightReviewEngine
             if (!observedSlots.TryGetValue(slot, out var item) || !HasItem(item))
             {
                 var direct = changes.Where(row => row.At <= start).Reverse()
-                    .SelectMany(row => Json.Array(row.Root, FightSchema.Loadout).Select(entry => (Item: entry, Row: row)))
+                    .SelectMany(row => Json.Array(row.Root, FightSchema.Equipment).Select(entry => (Item: entry, Row: row)))
                     .FirstOrDefault(value => Json.Text(value.Item, FightSchema.Slot) == slot && HasItem(value.Item));
                 // The default tuple holds an undefined element, so the object check tells whether
                 // a row was actually found.
@@ -386,11 +386,11 @@ public static class FightReviewEngine
             }
         }
         // Skill rows count only if they hold a spell index between 1 and 65534.
-        var skillRow = changes.LastOrDefault(row => row.At <= start && Json.Array(row.Root, FightSchema.Skills).Any(skill => Json.Long(skill, FightSchema.SpellIndex) is > 0 and < 65535));
-        var gearPacket = packets.LastOrDefault(row => row.At <= start && Json.Text(row.Root, FightSchema.Event) == FightSchema.GearObserved && Json.Long(row.Root, FightSchema.EntityId) == id);
-        var skills = skillRow is null ? [] : Json.Array(skillRow.Root, FightSchema.Skills);
-        var health = healthPacket is null ? null : Json.Number(healthPacket.Root, FightSchema.HealthHp);
-        return new(id, origin, observation?.Evidence, observedSlots.Values.ToArray(), skills, health, healthPacket?.Evidence, gearPacket is null ? [] : Json.Array(gearPacket.Root, FightSchema.VerifiedEquipment), sources, skillRow?.Evidence, gearPacket?.Evidence);
+        var skillRow = changes.LastOrDefault(row => row.At <= start && Json.Array(row.Root, FightSchema.SelectedSkills).Any(skill => Json.Long(skill, FightSchema.SpellIndex) is > 0 and < 65535));
+        var statusRow = packets.LastOrDefault(row => row.At <= start && Json.Text(row.Root, FightSchema.Event) == FightSchema.PlayerStatusState && Json.Long(row.Root, FightSchema.EntityId) == id);
+        var skills = skillRow is null ? [] : Json.Array(skillRow.Root, FightSchema.SelectedSkills);
+        var itemPower = itemPowerRow is null ? null : Json.Number(itemPowerRow.Root, FightSchema.ItemPower);
+        return new(id, name, observation?.Evidence, observedSlots.Values.ToArray(), skills, itemPower, itemPowerRow?.Evidence, statusRow is null ? [] : Json.Array(statusRow.Root, FightSchema.Statuses), sources, skillRow?.Evidence, statusRow?.Evidence);
     }
 
     internal static bool HasItem(JsonElement item)

@@ -11,24 +11,23 @@ public static class FightSchema
     // Root keys of a row.
     public const string Event = "type";
     public const string EventType = "eventName";
-    public const string MsgType = "eventCode";
-    public const string KillFame = "fields";
+    public const string EventCode = "eventCode";
+    public const string Fields = "fields";
     public const string InternalName = "internalName";
     public const string CastName = "spellEnglishName";
     public const string EntityId = "entityId";
     public const string KillerId = "casterId";
-    public const string DeathType = "eventName";
-    public const string Team = "players";
-    public const string Loadout = "equipment";
-    public const string Skills = "selectedSkills";
-    public const string Guild = "playerName";
-    public const string HealthHp = "itemPower";
-    public const string VerifiedEquipment = "statuses";
+    public const string Players = "players";
+    public const string Equipment = "equipment";
+    public const string SelectedSkills = "selectedSkills";
+    public const string PlayerName = "playerName";
+    public const string ItemPower = "itemPower";
+    public const string Statuses = "statuses";
 
     // Keys inside the event fields.
     public const string VictimId = "AffectedId";
-    public const string CumulativeFame = "Change";
-    public const string TotalFame = "NewHealth";
+    public const string Change = "Change";
+    public const string NewHealth = "NewHealth";
     public const string EffectSpellIndex = "SpellIndex";
     public const string CasterId = "CasterId1";
     public const string SpellIndex = "SpellIndex";
@@ -44,25 +43,25 @@ public static class FightSchema
     public const string Backpack = "bag";
 
     // Row kinds.
-    public const string MemberObserved = "player_observed";
-    public const string MemberChanged = "local_player_rebound";
-    public const string MemberRemoved = "player_removed";
-    public const string Battleground = "party_state";
-    public const string FameMessage = "combat_death";
-    public const string KillFeed = "combat_downed";
-    public const string GuildChanged = "player_revealed";
-    public const string ObservationArchive = "observed_item_power";
-    public const string GearObserved = "player_status_state";
-    public const string ObservedGuild = "Mysterious Stranger";
+    public const string PlayerObserved = "player_observed";
+    public const string LocalPlayerRebound = "local_player_rebound";
+    public const string PlayerRemoved = "player_removed";
+    public const string PartyState = "party_state";
+    public const string Death = "combat_death";
+    public const string Downed = "combat_downed";
+    public const string PlayerRevealed = "player_revealed";
+    public const string ObservedItemPower = "observed_item_power";
+    public const string PlayerStatusState = "player_status_state";
+    public const string HiddenPlayerName = "Mysterious Stranger";
 
     // Combat sub-kinds (event labels).
-    public const string NoFameHealth = "health_update";
-    public const string RawDamage = "health_updates";
-    public const string Casting = "cast_start";
-    public const string PowerCasting = "cast_spell";
-    public const string Cancel = "channeling_ended";
-    public const string TtfUpdate = "shield_update";
-    public const string Timeout = "photon-event164";
+    public const string HealthUpdate = "health_update";
+    public const string HealthUpdates = "health_updates";
+    public const string CastStart = "cast_start";
+    public const string CastSpell = "cast_spell";
+    public const string ChannelingEnded = "channeling_ended";
+    public const string ShieldUpdate = "shield_update";
+    public const string DeathCompletion = "photon-event164";
 
     // Spell and completion-reason values.
     public const string Knockdown = "SPELL_IRONCLAD_PACT";

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace DaldaFen.FightCore;

@@ -6,7 +6,7 @@ internal sealed partial class ResourceHistory
 {
     private readonly List<(long timestamp, FighterState[] states)> checkpoints = [];
 
-    static ResourceValue Empty() => new(null, null, DataConstants.StaleLocalResourceTimestamp, null);
+    static ResourceValue Empty() => new(null, null, DataConstants.NotObservedResource, null);
 
     internal ResourceHistory(IEnumerable<FightLog.Row> rows, IReadOnlySet<long> participants)
     {
@@ -15,12 +15,12 @@ internal sealed partial class ResourceHistory
         {
             var root = row.Root;
             var type = Json.Text(root, DataConstants.TypeKey);
-            var update = root.TryGetProperty(DataConstants.PayloadKey, out var payload);
+            var update = root.TryGetProperty(DataConstants.FieldsKey, out var payload);
             // Resource and mount updates carry the entity id at the root, while other events carry
             // it in the payload. A row of another type without a payload yields null and is
             // skipped.
-            var entityElementValue = type == DataConstants.ResourceUpdateType || type == DataConstants.MountUpdateType ? Json.Long(root, DataConstants.RootIdKey) : update ? Json.Long(payload, DataConstants.PayloadIdKey) : null;
-            if (entityElementValue is not long entityId || !participants.Contains(entityId)) continue;
+            var rowEntityId = type == DataConstants.ResourceUpdateType || type == DataConstants.MountUpdateType ? Json.Long(root, DataConstants.RootIdKey) : update ? Json.Long(payload, DataConstants.PayloadIdKey) : null;
+            if (rowEntityId is not long entityId || !participants.Contains(entityId)) continue;
             // A fighter seen for the first time starts with empty, stale health, energy and mount
             // values.
             var value = current.GetValueOrDefault(entityId) ?? new FighterState(entityId, Empty(), Empty(), Empty());
@@ -38,11 +38,11 @@ internal sealed partial class ResourceHistory
             }
             else
             {
-                var parameters = Json.Text(root, DataConstants.ParametersKey);
+                var eventName = Json.Text(root, DataConstants.EventNameKey);
                 // Either code counts as a health change.
-                if (parameters == DataConstants.HealthChangeCode || parameters == DataConstants.HealthChangeAltCode)
+                if (eventName == DataConstants.HealthChangeCode || eventName == DataConstants.HealthChangeAltCode)
                     value = value with { Health = Apply(value.Health, Json.Number(payload, DataConstants.HealthEventValueKey), null, Json.Number(payload, DataConstants.HealthEventChangeKey), row.At) };
-                else if (Json.Text(root, DataConstants.ParametersKey) == DataConstants.EnergyChangeCode)
+                else if (Json.Text(root, DataConstants.EventNameKey) == DataConstants.EnergyChangeCode)
                     value = value with { Energy = Apply(value.Energy, Json.Number(payload, DataConstants.EnergyEventValueKey), null, Json.Number(payload, DataConstants.EnergyEventChangeKey), row.At) };
                 else continue;
             }
