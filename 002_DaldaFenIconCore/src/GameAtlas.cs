@@ -138,15 +138,15 @@ internal sealed class GameAtlas : IDisposable
         int count = r.Count(50_000);
         for (int i = 0; i < count; i++)
         {
-            string name = r.String(); int x = r.Int(), y = r.Int(), canvasW = r.Int(), canvasH = r.Int();
-            r.Skip(16); int left = r.Int(), top = r.Int(), cutW = r.Int(), cutH = r.Int();
-            bool rotated = r.Bool(); r.Align();
-            int paddingLeft = r.Int(), paddingTop = r.Int(), paddingRight = r.Int(), paddingBottom = r.Int();
+            string name = r.String(); int x = r.Int(), y = r.Int(), width = r.Int(), height = r.Int();
+            r.Skip(16); int left = r.Int(), right = r.Int(), top = r.Int(), bottom = r.Int();
+            bool cut = r.Bool(); r.Align();
+            int parentX = r.Int(), parentY = r.Int(), parentWidth = r.Int(), parentHeight = r.Int();
             bool preserveOrientation = r.Bool(); r.Align();
-            var sprite = new AtlasSprite(name, x, y, canvasW, canvasH, left, top, cutW, cutH, rotated,
-                paddingLeft, paddingTop, paddingRight, paddingBottom, preserveOrientation);
-            if (x < 0 || y < 0 || canvasW < 1 || canvasH < 1 || canvasW > 16_384 || canvasH > 16_384 ||
-                left < 0 || top < 0 || cutW < 0 || cutH < 0 ||
+            var sprite = new AtlasSprite(name, x, y, width, height, left, right, top, bottom, cut,
+                parentX, parentY, parentWidth, parentHeight, preserveOrientation);
+            if (x < 0 || y < 0 || width < 1 || height < 1 || width > 16_384 || height > 16_384 ||
+                left < 0 || right < 0 || top < 0 || bottom < 0 ||
                 sprite.CanvasWidth is < 1 or > 2048 || sprite.CanvasHeight is < 1 or > 2048)
                 throw new InvalidDataException("Invalid atlas sprite bounds.");
             // When a name appears twice, the first entry wins.

@@ -34,7 +34,7 @@ internal sealed class UnityAssetFile : IDisposable
             Version = reader.ZeroString();
             if (!Version.StartsWith("6000.3.", StringComparison.Ordinal)) throw new NotSupportedException("Unsupported Unity icon layout: " + Version + ".");
             if (reader.Int() != 19) throw new NotSupportedException("Only Windows Albion assets are supported.");
-            bool targetNull = reader.Bool();
+            bool typeTreeEnabled = reader.Bool();
             var types = new List<int>();
             int typeCount = reader.Count(10_000);
             for (int i = 0; i < typeCount; i++)
@@ -47,7 +47,7 @@ internal sealed class UnityAssetFile : IDisposable
                 reader.Skip(16);
                 // Type trees are stored only when this flag is set, so their dependency, property
                 // and reference arrays are skipped only then.
-                if (targetNull)
+                if (typeTreeEnabled)
                 {
                     int dependencies = reader.Count(1_000_000), propertyCount = reader.Count(1 << 25);
                     // Each dependency takes 32 bytes and each property one byte; checked
@@ -73,8 +73,8 @@ internal sealed class UnityAssetFile : IDisposable
                 // type. A duplicate path id throws from Dictionary.Add.
                 if (classId is 1 or 21 or 28 or 49 or 114 or 115 or 147) objects.Add(pathId, new(classId, checked(dataOffset + objectOffset), (int)objectSize));
             }
-            int adjacent = reader.Count(1_000_000);
-            for (int i = 0; i < adjacent; i++) { reader.Skip(4); reader.Align(); reader.Skip(8); }
+            int scriptTypes = reader.Count(1_000_000);
+            for (int i = 0; i < scriptTypes; i++) { reader.Skip(4); reader.Align(); reader.Skip(8); }
             int externalCount = reader.Count(10_000);
             for (int i = 0; i < externalCount; i++) { reader.ZeroString(); reader.Skip(20); Externals.Add(reader.ZeroString()); }
         }
