@@ -36,7 +36,7 @@ public sealed class LocalGameIconsTests : IDisposable
     [Fact]
     public async Task RendersItemAndSpellIconsFromTheGameFiles()
     {
-        var data = SyntheticGameFolder.Write(Path.Combine(folder, "install"), RepositoryFile("002_DaldaFenIconCore", "src", "GameIconCatalog.cs"));
+        var data = SyntheticGameFolder.Write(Path.Combine(folder, "install"), RepositoryFile("DaldaFen.IconCore", "src", "GameIconCatalog.cs"));
         using var icons = new LocalGameIcons(Path.Combine(data, "StreamingAssets", "GameData"), Path.Combine(folder, "cache"));
         var failures = new List<Exception>();
         icons.Failed += failures.Add;
@@ -59,7 +59,7 @@ public sealed class LocalGameIconsTests : IDisposable
     [Fact]
     public async Task UnusableInstallRendersNothingAndReportsNoFailure()
     {
-        var data = SyntheticGameFolder.Write(Path.Combine(folder, "install"), RepositoryFile("002_DaldaFenIconCore", "src", "GameIconCatalog.cs"));
+        var data = SyntheticGameFolder.Write(Path.Combine(folder, "install"), RepositoryFile("DaldaFen.IconCore", "src", "GameIconCatalog.cs"));
         File.WriteAllBytes(Path.Combine(data, "StreamingAssets", "GameData", "spells.bin"), [1, 2, 3]);
         using var icons = new LocalGameIcons(data, Path.Combine(folder, "cache"));
         var failures = new List<Exception>();
