@@ -70,7 +70,7 @@ internal static class CaptureProgram
     /// </summary>
     internal static Evidence Row(IPAddress source, IPAddress destination, ushort sourcePort, ushort destinationPort, byte[] payload, long? packetMicroseconds) =>
         new(DatagramFormat, DateTimeOffset.UtcNow, Stopwatch.GetTimestamp(), Stopwatch.Frequency,
-            NpcapCapture.IsAlbion(sourcePort, 0) ? ApplicationText.PhotonAlbum : ApplicationText.AlbumPhoton, source.ToString(), destination.ToString(), sourcePort, destinationPort,
+            NpcapCapture.IsAlbion(sourcePort, 0) ? PacketDirection.Out : PacketDirection.In, source.ToString(), destination.ToString(), sourcePort, destinationPort,
             payload.Length >= 12, payload.Length >= 3 && payload[2] != 0, payload.Length >= 13 ? payload[12] : null, payload.Length, Convert.ToBase64String(payload))
         { PacketTimestampUnixMicroseconds = packetMicroseconds };
 

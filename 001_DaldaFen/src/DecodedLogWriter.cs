@@ -426,7 +426,7 @@ sealed class DecodedLogWriter : IDisposable {
         victim = attacker = 0;
         // Requires a BlackZone IPVP cluster, a victim matching the notified player, and a positive
         // attacker distinct from the victim. Both must be known players or the local one.
-        if (entry.Kind != "event" || entry.Code != 166 || currentMap is not { Zone: MapContext.BlackZone } red || !red.ClusterIndex.StartsWith("IPVP", StringComparison.OrdinalIgnoreCase)
+        if (entry.Kind != "event" || entry.Code != 166 || currentMap is not { Zone: MapContext.BlackZone } map || !map.ClusterIndex.StartsWith("IPVP", StringComparison.OrdinalIgnoreCase)
             || !Long(entry, "0", out victim) || victim <= 0 || !Long(entry, "1", out var notifiedPlayer) || notifiedPlayer != victim
             || !Long(entry, "4", out attacker) || attacker <= 0 || attacker == victim) return false;
         return (victim == localPlayerId || players.ContainsKey(victim))
@@ -1294,10 +1294,10 @@ sealed class DecodedLogWriter : IDisposable {
     private static string ServerFor(Evidence row) {
         // Outgoing rows use the source address and others the destination; an unmatched prefix
         // yields "unknown".
-        var talk = row.Direction == "out" ? row.Source : row.Destination;
-        return talk.StartsWith("5.188.125.", StringComparison.Ordinal) ? "Asia" :
-            talk.StartsWith("193.169.238.", StringComparison.Ordinal) ? "Europe" :
-            talk.StartsWith("5.45.187.", StringComparison.Ordinal) ? "Americas" : "unknown";
+        var server = row.Direction == "out" ? row.Source : row.Destination;
+        return server.StartsWith("5.188.125.", StringComparison.Ordinal) ? "Asia" :
+            server.StartsWith("193.169.238.", StringComparison.Ordinal) ? "Europe" :
+            server.StartsWith("5.45.187.", StringComparison.Ordinal) ? "Americas" : "unknown";
     }
 
     private PlayerEquipmentSlot Equipment(string slot, int itemIndex, SelectedSkillSlot? consumableSkill = null, EquipmentQualityBinding? qualityItem = null) {

@@ -52,9 +52,9 @@ internal sealed class DestinyItemPowerCatalog
             var node = nodes[i];
             // Level counts come from the element keyed by the node's original-key, or by "5" when
             // it has none, and otherwise from the node itself.
-            var node5 = parents.GetValueOrDefault((string?)node.Attribute("original-key") ?? "5") ?? node;
-            var regular = CountNonBlankLines(node5.Element("rewardsRegular")); if (regular == 0) regular = node.Element("rewardsRegulars")?.Elements().Count() ?? 0;
-            maximums[i] = regular + CountNonBlankLines(node5.Element("rewardsElite"));
+            var levelSource = parents.GetValueOrDefault((string?)node.Attribute("original-key") ?? "5") ?? node;
+            var regular = CountNonBlankLines(levelSource.Element("rewardsRegular")); if (regular == 0) regular = node.Element("rewardsRegulars")?.Elements().Count() ?? 0;
+            maximums[i] = regular + CountNonBlankLines(levelSource.Element("rewardsElite"));
             foreach (var (table, elite) in new[] { ("rewards", false), ("rewardsEliteSup", true) })
                 foreach (var reward in node.Element(table)?.Elements("dict") ?? [])
                 {
@@ -142,12 +142,12 @@ internal sealed class DestinyItemPowerState
         // for a non-finite average.
         if (equipment.Length < 10) return null;
         var inputs = new Dictionary<int, ItemPowerInput?>(); var assumed = 0; var candidates = 0;
-        var hands = catalog.Find(equipment[0])?.PowerDefinition?.TwoHanded == true;
+        var twoHanded = catalog.Find(equipment[0])?.PowerDefinition?.TwoHanded == true;
         foreach (var slot in ItemPowerCalculator.ContributingSlots)
         {
             // With a two-handed main hand, slot 1 is left out of the inputs entirely rather than
             // entered as empty.
-            if (slot == 1 && hands) continue;
+            if (slot == 1 && twoHanded) continue;
             var type = equipment[slot];
             if (type == 0) { inputs[slot] = null; continue; }
             var item = catalog.Find(type);
@@ -156,7 +156,7 @@ internal sealed class DestinyItemPowerState
             if (quality is not null) candidates++; else assumed++;
             inputs[slot] = new(definition.BasePower, quality ?? 1, catalog.Destiny.Bonus(item.InternalName, levels), definition.MasteryModifier, 0, 0);
         }
-        var average = ItemPowerCalculator.Average(inputs, hands, (float?)cap?.X, (float?)cap?.Y);
+        var average = ItemPowerCalculator.Average(inputs, twoHanded, (float?)cap?.X, (float?)cap?.Y);
         return average is { } value && float.IsFinite(value) ? new(value, assumed, candidates, HasSnapshot) : null;
     }
 }

@@ -151,23 +151,23 @@ internal sealed partial class PredictivePvpRecorder : IDisposable {
     /// </summary>
     private static long ToUnixMs(long utcTicks) => (utcTicks - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerMillisecond;
 
-    private void PublishStats(ref MainState a) {
+    private void PublishStats(ref MainState state) {
         string text = FormattableString.Invariant(
-            $"running:{(a.gpu ? "gpu" : "cpu")},{a.fps},fresh={a.freshFrames:D},repeats={a.repeatedFrames:D},missed={a.missedSlots:D},elapsed={a.stats.Elapsed.TotalSeconds:0.0} s,ram={ramMiB} MiB RAM/{a.ramStats.Item1}/{a.ramStats.Item2}");
+            $"running:{(state.gpu ? "gpu" : "cpu")},{state.fps},fresh={state.freshFrames:D},repeats={state.repeatedFrames:D},missed={state.missedSlots:D},elapsed={state.stats.Elapsed.TotalSeconds:0.0} s,ram={ramMiB} MiB RAM/{state.ramStats.Item1}/{state.ramStats.Item2}");
         try { File.WriteAllText(Path.Combine(output, statsName), text); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
-    private NativeMedia CreateMedia(ref MainState a, ref MediaState b, ref AudioState c) {
+    private NativeMedia CreateMedia(ref MainState state, ref MediaState mediaState, ref AudioState audioState) {
         try {
-            return new NativeMedia(b.raw, b.screen.Device, b.screen.Width, b.screen.Height,
-                a.fps, a.gpu, c.encodeAudio);
-        } catch (Exception ex) when (c.encodeAudio && ex is COMException or NotSupportedException) {
+            return new NativeMedia(mediaState.raw, mediaState.screen.Device, mediaState.screen.Width, mediaState.screen.Height,
+                state.fps, state.gpu, audioState.encodeAudio);
+        } catch (Exception ex) when (audioState.encodeAudio && ex is COMException or NotSupportedException) {
             Console.Error.WriteLine($"Tonspur nicht verfügbar, nur Video: {ex.Message}");
-            c.encodeAudio = false;
-            b.spool.ResetBeforeCapture();
-            return new NativeMedia(b.raw, b.screen.Device, b.screen.Width, b.screen.Height,
-                a.fps, a.gpu, false);
+            audioState.encodeAudio = false;
+            mediaState.spool.ResetBeforeCapture();
+            return new NativeMedia(mediaState.raw, mediaState.screen.Device, mediaState.screen.Width, mediaState.screen.Height,
+                state.fps, state.gpu, false);
         }
     }
 

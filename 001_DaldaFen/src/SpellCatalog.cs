@@ -149,8 +149,8 @@ internal sealed class SpellCatalog
         foreach (var item in document.Descendants().Where(x => x.Name.LocalName == ja.ng.hW()))
         {
             var unique = (string?)item.Attribute(ja.ng.Dq());
-            var polish = item.Elements().FirstOrDefault(x => x.Name.LocalName == ja.ng.hw() && ((string?)x.Attribute(XName.Get(ja.ng.hX(), ja.ng.hx())))?.StartsWith(ja.ng.hY(), StringComparison.OrdinalIgnoreCase) == true);
-            var value = polish?.Elements().FirstOrDefault(x => x.Name.LocalName == ja.ng.hy())?.Value;
+            var translation = item.Elements().FirstOrDefault(x => x.Name.LocalName == ja.ng.hw() && ((string?)x.Attribute(XName.Get(ja.ng.hX(), ja.ng.hx())))?.StartsWith(ja.ng.hY(), StringComparison.OrdinalIgnoreCase) == true);
+            var value = translation?.Elements().FirstOrDefault(x => x.Name.LocalName == ja.ng.hy())?.Value;
             if (!string.IsNullOrEmpty(unique) && !string.IsNullOrEmpty(value)) result[unique] = value;
         }
         return result;

@@ -40,54 +40,54 @@ internal sealed partial class PredictivePvpRecorder
     {
         NativeLoopbackAudio? audio = null;
         NativeMedia? media = null;
-        var b = new MediaState();
+        var mediaState = new MediaState();
         try
         {
             audio = OpenAudio();
-            var a = new MainState { gpu = true, fps = NativeMedia.ReadSetting("ALBION_VIDEO_FPS", 60, 10, 120), stats = Stopwatch.StartNew(), recorder = this };
-            b.screen = OpenDisplay(target, NativeMedia.VideoHeight(), a.fps, ref a.gpu);
-            b.spool = new FragmentSpool(spoolFolder, ramMiB);
-            b.raw = b.spool.OpenNativeStream();
-            var c = new AudioState { encodeAudio = audio is not null };
-            media = CreateMedia(ref a, ref b, ref c);
-            var frame = new byte[b.screen.Width * b.screen.Height * 3 / 2];
-            if (!WaitFirstFrame(b.screen, frame, out var firstFrameTicks)) return;
+            var state = new MainState { gpu = true, fps = NativeMedia.ReadSetting("ALBION_VIDEO_FPS", 60, 10, 120), stats = Stopwatch.StartNew(), recorder = this };
+            mediaState.screen = OpenDisplay(target, NativeMedia.VideoHeight(), state.fps, ref state.gpu);
+            mediaState.spool = new FragmentSpool(spoolFolder, ramMiB);
+            mediaState.raw = mediaState.spool.OpenNativeStream();
+            var audioState = new AudioState { encodeAudio = audio is not null };
+            media = CreateMedia(ref state, ref mediaState, ref audioState);
+            var frame = new byte[mediaState.screen.Width * mediaState.screen.Height * 3 / 2];
+            if (!WaitFirstFrame(mediaState.screen, frame, out var firstFrameTicks)) return;
             var mediaZeroUnixMs = ToUnixMs(firstFrameTicks);
-            var frameTicks = TimeSpan.TicksPerSecond / a.fps;
+            var frameTicks = TimeSpan.TicksPerSecond / state.fps;
             audio?.Discard();
             var started = RawWallTicks();
             long slot = 0;
             var nextStats = TimeSpan.FromSeconds(5);
-            while (!stopping.IsCancellationRequested && !b.screen.IsClosed)
+            while (!stopping.IsCancellationRequested && !mediaState.screen.IsClosed)
             {
                 var due = slot * frameTicks;
-                if (slot > 0 && b.screen.ReadLatest(frame, out _)) a.freshFrames++; else if (slot > 0) a.repeatedFrames++;
+                if (slot > 0 && mediaState.screen.ReadLatest(frame, out _)) state.freshFrames++; else if (slot > 0) state.repeatedFrames++;
                 media.WriteVideo(frame, due, frameTicks);
-                if (c.encodeAudio) audio!.Pump(media, due);
-                b.spool.ReadAvailable(false);
-                ExportDecided(b.spool, mediaZeroUnixMs, false);
-                Age(b.spool, mediaZeroUnixMs);
-                a.ramStats = b.spool.RamStats;
-                if (a.stats.Elapsed >= nextStats) { PublishStats(ref a); nextStats += TimeSpan.FromSeconds(5); }
+                if (audioState.encodeAudio) audio!.Pump(media, due);
+                mediaState.spool.ReadAvailable(false);
+                ExportDecided(mediaState.spool, mediaZeroUnixMs, false);
+                Age(mediaState.spool, mediaZeroUnixMs);
+                state.ramStats = mediaState.spool.RamStats;
+                if (state.stats.Elapsed >= nextStats) { PublishStats(ref state); nextStats += TimeSpan.FromSeconds(5); }
                 // The next frame is due one slot later; slots already past count as missed.
                 slot++;
                 var now = RawWallTicks() - started;
-                if (now > slot * frameTicks + frameTicks) { var behind = (now - slot * frameTicks) / frameTicks; a.missedSlots += behind; slot += behind; }
+                if (now > slot * frameTicks + frameTicks) { var behind = (now - slot * frameTicks) / frameTicks; state.missedSlots += behind; slot += behind; }
                 var wait = slot * frameTicks - (RawWallTicks() - started);
                 if (wait > 0 && stopping.Token.WaitHandle.WaitOne(TimeSpan.FromTicks(wait))) break;
             }
             media.Dispose();
             media = null;
-            b.spool.ReadAvailable(true);
-            ExportDecided(b.spool, mediaZeroUnixMs, true);
+            mediaState.spool.ReadAvailable(true);
+            ExportDecided(mediaState.spool, mediaZeroUnixMs, true);
         }
         finally
         {
             try { Task.WaitAll([.. exports.Select(x => x.Task)]); }
             catch (AggregateException ex) { Console.Error.WriteLine($"Gespeicherter Clip fehlgeschlagen: {ex}"); }
             media?.Dispose();
-            b.screen?.Dispose();
-            b.spool?.Dispose();
+            mediaState.screen?.Dispose();
+            mediaState.spool?.Dispose();
             audio?.Dispose();
         }
     }

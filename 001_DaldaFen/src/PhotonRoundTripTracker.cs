@@ -26,7 +26,7 @@ internal sealed class PhotonRoundTripTracker
         if (Timestamp(row) is not { } timestamp
             || packet.Length < 12
             || packet[2] == 1
-            || row.Direction is not ApplicationText.AlbumPhoton and not ApplicationText.PhotonAlbum)
+            || row.Direction is not PacketDirection.In and not PacketDirection.Out)
             return;
         var flow = Flow(row);
         for (int offset = 12, command = 0, size = 0; command < packet[3] && offset + 12 <= packet.Length; offset += size, command++)
@@ -39,7 +39,7 @@ internal sealed class PhotonRoundTripTracker
             if (length < 12 || length > packet.Length - offset)
                 break;
             size = (int)length;
-            if (row.Direction == ApplicationText.AlbumPhoton
+            if (row.Direction == PacketDirection.In
                 && type is 5 or 6 or 8)
             {
                 var sequence = BinaryPrimitives.ReadUInt32BigEndian(packet.AsSpan(offset + 8, 4));
@@ -53,7 +53,7 @@ internal sealed class PhotonRoundTripTracker
                     pending[key] = new(sent, timestamp, false);
                 continue;
             }
-            if (row.Direction == ApplicationText.PhotonAlbum
+            if (row.Direction == PacketDirection.Out
                 && type == 1
                 && length == 20)
             {
@@ -109,7 +109,7 @@ internal sealed class PhotonRoundTripTracker
     /// Both directions map to the same client-to-server key, so commands and their acknowledgements
     /// land in one flow.
     /// </summary>
-    private static string Flow(Evidence row) => row.Direction == ApplicationText.AlbumPhoton
+    private static string Flow(Evidence row) => row.Direction == PacketDirection.In
         ? $"{row.Source}:{row.SourcePort}>{row.Destination}:{row.DestinationPort}"
         : $"{row.Destination}:{row.DestinationPort}>{row.Source}:{row.SourcePort}";
 
@@ -138,8 +138,8 @@ internal readonly record struct PredictiveVideoOptions(
 /// The two Evidence.Direction values: "in" from the client to the game server, "out" from the
 /// server to the client.
 /// </summary>
-internal static class ApplicationText
+internal static class PacketDirection
 {
-    public const string AlbumPhoton = "in";
-    public const string PhotonAlbum = "out";
+    public const string In = "in";
+    public const string Out = "out";
 }
