@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         private static string AssetPath(string file)
         {
             // The file name is returned unchanged, with no directory prefix added.
-            return @file;
+            return file;
         }
     }
 }
