@@ -104,7 +104,7 @@ sealed class DecodedLogWriter : IDisposable {
         // The schema header is written only to a new or empty file, so appended sessions do not
         // repeat it.
         if (writer.BaseStream.Length == 0) {
-            writer.WriteLine(JsonSerializer.Serialize(new { format = "albion-smart-pvp.processed-log/v1", type = "schema", schemaVersion = 2 }, json));
+            writer.WriteLine(JsonSerializer.Serialize(new { format = "albion-smart-pvp.processed-log/v1", type = "schema", schemaVersion = ProcessedLogSchema.Version }, json));
         }
         // Created disarmed; ScheduleEnemyLeaveTimer arms it as a one-shot for the next deadline.
         enemyLeaveTimer = new Timer(_ => ResolveExpiredEnemyLeaves(), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
