@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using DaldaFen.FightCore;
 
 namespace DaldaFen.Viewer;
 
@@ -77,7 +78,7 @@ internal sealed class CaptureLibrary
             record.FightDetailsLogWriteTicks = log.LastWriteTimeUtc.Ticks;
             // This engine tag is stored with the log length and write time, recording which log
             // state and engine produced these details.
-            record.FightDetailsEngineVersion = "fight-core-8";
+            record.FightDetailsEngineVersion = FightReviewEngine.Version;
             Write(records);
         }
     }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
+using DaldaFen.FightCore;
 
 namespace DaldaFen.Viewer;
 
@@ -17,7 +18,7 @@ internal static class ProbeReviewSource
             return document.RootElement.TryGetProperty("format", out var format) &&
                 format.GetString() == "albion-smart-pvp.processed-log/v1" &&
                 document.RootElement.TryGetProperty("schemaVersion", out var version) &&
-                version.TryGetInt32(out var value) && value == 2;
+                version.TryGetInt32(out var value) && value == ProcessedLogSchema.Version;
         }
         catch { return false; }
     }

@@ -41,7 +41,7 @@ sealed class CaptureRecord
         {
             var info = new FileInfo(logPath ?? LogPath);
             return info.Exists
-                && FightDetailsEngineVersion == "fight-core-8"
+                && FightDetailsEngineVersion == FightReviewEngine.Version
                 && FightDetailsLogPath == info.FullName
                 && FightDetailsLogLength == info.Length
                 && FightDetailsLogWriteTicks == info.LastWriteTimeUtc.Ticks
