@@ -158,7 +158,7 @@ sealed class DecodedLogWriter : IDisposable {
             // Outgoing joins map the entity to its GUID before party handling, so party rows
             // written in this packet can carry entity ids.
             foreach (var entry in decoded)
-                if (row.Direction == "out" && PhotonEvents.TryJoinIdentity(entry, out var observedPlayerId, out _)
+                if (row.Direction == PacketDirection.Out && PhotonEvents.TryJoinIdentity(entry, out var observedPlayerId, out _)
                     && ProtocolGuid(entry.P.GetValueOrDefault("3")) is { } observedGuid)
                     RememberCharacterGuid(row, observedPlayerId, observedGuid);
             foreach (var entry in decoded) RegisterParty(row, entry);
@@ -166,11 +166,11 @@ sealed class DecodedLogWriter : IDisposable {
             foreach (var entry in decoded) RegisterCharacterEquipment(row, entry);
             foreach (var entry in decoded) RegisterLocalPlayer(row, entry);
             foreach (var entry in decoded) RegisterEquipmentItemState(row, entry);
-            if (row.Direction == "out")
+            if (row.Direction == PacketDirection.Out)
                 foreach (var entry in decoded)
                     if (localEquipment.Observe(entry)) equipmentQualityDirty = true;
             foreach (var entry in decoded)
-                if (row.Direction == "out" && localDestiny.Observe(entry, localPlayerId, items.Destiny)) localIpDirty = true;
+                if (row.Direction == PacketDirection.Out && localDestiny.Observe(entry, localPlayerId, items.Destiny)) localIpDirty = true;
             // Must follow the equipment, destiny and item-state observers above, so that the
             // comparison sees this packet's equipment and not the previous one.
             InvalidateChangedLocalEquipment();
@@ -390,7 +390,7 @@ sealed class DecodedLogWriter : IDisposable {
     private void RegisterDeathIdentityReveal(Evidence row, Decoded entry) {
         var reveals = PhotonEvents.DeathIdentityReveals(entry).ToArray();
         // Yellow corrupted knockdowns are read only from outgoing rows.
-        if (row.Direction == "out" && IsYellowCorruptedKnockdown(entry, out var corruptedVictim, out var corruptedAttacker)) {
+        if (row.Direction == PacketDirection.Out && IsYellowCorruptedKnockdown(entry, out var corruptedVictim, out var corruptedAttacker)) {
             WriteKnockdown(row, corruptedVictim, corruptedAttacker, "corrupted-ipvp-knockdown");
         }
         // Event 165 records a knockdown only for known players.
@@ -584,7 +584,7 @@ sealed class DecodedLogWriter : IDisposable {
         // the caster is the local player or the single enemy and the finish resolver confirms it.
         if (entry.Kind == "event" && entry.Code == 19 && activePvpVideoRecord is { EnemyEntityIds.Count: 1, AllyEntityIds.Count: 0 } finishingRound
             && Long(entry, "0", out var finisher) && (finisher == localId || finisher == finishingRound.EnemyEntityIds[0])
-            && SpellIndex(entry) is { } finishingSpell && spells.Find(finishingSpell)?.InternalName == "SPELL_IRONCLAD_PACT"
+            && SpellIndex(entry) is { } finishingSpell && spells.Find(finishingSpell)?.InternalName == FightSchema.Knockdown
             && corruptedFinish.Resolve(row.TimestampUnixMs, localId, finishingRound.EnemyEntityIds[0]) is { } completedFinish) {
             videoResultAt = row.TimestampUnixMs;
             defeatedUntil[completedFinish.Item1] = row.CapturedAt + DeathTolerance;
@@ -626,18 +626,18 @@ sealed class DecodedLogWriter : IDisposable {
         if (attacker is null || target is null || attacker == target || !Decimal(fields, "Change", out var change)) return;
         // Hits by or on an entity inside its post-death window are ignored, so ragdoll and
         // finishing hits do not reopen or extend an encounter.
-        if (defeatedUntil.TryGetValue(attacker.Value, out var killerDeadUntil) && row.CapturedAt <= killerDeadUntil) return;
+        if (defeatedUntil.TryGetValue(attacker.Value, out var attackerDeadUntil) && row.CapturedAt <= attackerDeadUntil) return;
         if (defeatedUntil.TryGetValue(target.Value, out var targetDeadUntil) && row.CapturedAt <= targetDeadUntil) return;
         if (change < 0) {
             var team = TeamEntityIds();
             // An enemy exists only when both sides are known players and exactly one of them is on
             // the local team. Damage between two party members, or between two strangers, yields
             // no enemy.
-            var originSide = players.ContainsKey(attacker.Value) && players.ContainsKey(target.Value)
+            var opponent = players.ContainsKey(attacker.Value) && players.ContainsKey(target.Value)
                 ? (team.Contains(attacker.Value) && !team.Contains(target.Value) ? (long?)target.Value
                     : team.Contains(target.Value) && !team.Contains(attacker.Value) ? attacker.Value : null)
                 : null;
-            if (originSide is { } enemyId) {
+            if (opponent is { } enemyId) {
                 if (!defeatedUntil.ContainsKey(localId)) {
                     // A hostile burst while the local ragdoll is still on the ground is the finish
                     // of the same knockdown, not evidence that it came back to life.
@@ -817,7 +817,7 @@ sealed class DecodedLogWriter : IDisposable {
         var hostile = PhotonEvents.IsHostileCharacter(entry);
         // Introduction tracking uses only outgoing rows and only non-team players; team members
         // lose any tracked entries.
-        if (row.Direction == "out") {
+        if (row.Direction == PacketDirection.Out) {
             if (playerId != localPlayerId && !TeamEntityIds().Contains(playerId)) {
                 // A new player or a name change restarts the introduction. An introduction older
                 // than 30 s is refreshed, and an earlier timestamp replaces a later one.
@@ -871,7 +871,7 @@ sealed class DecodedLogWriter : IDisposable {
     private void RegisterEquipmentItemState(Evidence row, Decoded entry) {
         // Only outgoing object snapshots describe items; each one dirties both the estimate and
         // the quality bindings.
-        if (row.Direction != "out") return;
+        if (row.Direction != PacketDirection.Out) return;
         if (localItemPower.Observe(entry) is not { } item) return;
         localIpDirty = true;
         equipmentQualityDirty = true;
@@ -889,7 +889,7 @@ sealed class DecodedLogWriter : IDisposable {
         if (entry.Kind != "response") return;
         // An outgoing response of this kind with exactly ten object ids binds those ids to the
         // inspected GUID.
-        if (row.Direction == "out" && entry.P.GetValueOrDefault("255")?.ToString() == "123"
+        if (row.Direction == PacketDirection.Out && entry.P.GetValueOrDefault("255")?.ToString() == "123"
             && ProtocolGuid(entry.P.GetValueOrDefault("0")) is { } inspectedPlayer
             && TryInspectionObjectIds(entry.P.GetValueOrDefault("3")) is { } inspectedObjects) {
             inspectedEquipmentObjects[inspectedPlayer] = inspectedObjects;
@@ -1124,7 +1124,7 @@ sealed class DecodedLogWriter : IDisposable {
 
     private void RegisterCharacterResources(Evidence row, Decoded entry) {
         // Code 91 counts only on outgoing rows.
-        if (entry.Code == 91 && row.Direction != "out") return;
+        if (entry.Code == 91 && row.Direction != PacketDirection.Out) return;
         if (!PhotonEvents.TryCharacterResourceState(entry, out var observed)) return;
         var current = MergePlayerResources(playerResources.GetValueOrDefault(observed.EntityId), observed);
         playerResources[observed.EntityId] = current;
@@ -1294,7 +1294,7 @@ sealed class DecodedLogWriter : IDisposable {
     private static string ServerFor(Evidence row) {
         // Outgoing rows use the source address and others the destination; an unmatched prefix
         // yields "unknown".
-        var server = row.Direction == "out" ? row.Source : row.Destination;
+        var server = row.Direction == PacketDirection.Out ? row.Source : row.Destination;
         return server.StartsWith("5.188.125.", StringComparison.Ordinal) ? "Asia" :
             server.StartsWith("193.169.238.", StringComparison.Ordinal) ? "Europe" :
             server.StartsWith("5.45.187.", StringComparison.Ordinal) ? "Americas" : "unknown";
