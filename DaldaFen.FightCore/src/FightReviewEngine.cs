@@ -229,7 +229,7 @@ public static class FightReviewEngine
             // unmatched-shield total.
             var cast = candidates.Where(candidate => candidate.Caster == shieldOwner && (candidate.Target is null || candidate.Target == shieldOwner)
                 && row.At - candidate.At is >= 0 and <= 1000)
-                .OrderBy(candidate => FightReviewEngine.IsPassive(candidate.Internal) ? 1 : 0).ThenByDescending(candidate => candidate.At).FirstOrDefault();
+                .OrderBy(candidate => IsPassive(candidate.Internal) ? 1 : 0).ThenByDescending(candidate => candidate.At).FirstOrDefault();
             if (cast is null) { shields++; continue; }
             cast.Target = shieldOwner;
             // Repeated shield updates keep the largest amount, not the sum.
@@ -306,8 +306,8 @@ public static class FightReviewEngine
             if (kills.Length > 0) return FightSchema.Traded;
             // With no involving edges, the first time falls back to near long.MaxValue, leaving
             // room for the +1000 without overflow.
-            var first = edges.Where(edge => FightReviewEngine.Involves(edge, self)).Select(edge => edge.TimestampUnixMs).DefaultIfEmpty(long.MaxValue - 1000).Min();
-            var initial = edges.Where(edge => FightReviewEngine.Involves(edge, self) && edge.TimestampUnixMs <= first + 1000).Select(edge => edge.SourceId == self ? edge.TargetId : edge.SourceId).ToHashSet();
+            var first = edges.Where(edge => Involves(edge, self)).Select(edge => edge.TimestampUnixMs).DefaultIfEmpty(long.MaxValue - 1000).Min();
+            var initial = edges.Where(edge => Involves(edge, self) && edge.TimestampUnixMs <= first + 1000).Select(edge => edge.SourceId == self ? edge.TargetId : edge.SourceId).ToHashSet();
             // If anyone besides the opponents from the first second joins before the local death,
             // the loss is classed as a team loss.
             if (edges.Any(edge => edge.TimestampUnixMs > first + 1000 && edge.TimestampUnixMs <= ownDeath.TimestampUnixMs && (edge.SourceId != self && !initial.Contains(edge.SourceId) || edge.TargetId != self && !initial.Contains(edge.TargetId))))
@@ -322,7 +322,7 @@ public static class FightReviewEngine
         if (kills.Length == 0) return FightSchema.NoResult;
         // A kill counts as conflicted if the victim fought someone other than the local entity
         // before it died.
-        if (kills.Any(kill => edges.Any(e => e.TimestampUnixMs < kill.TimestampUnixMs && FightReviewEngine.Involves(e, kill.PlayerId) && !FightReviewEngine.Involves(e, self))))
+        if (kills.Any(kill => edges.Any(e => e.TimestampUnixMs < kill.TimestampUnixMs && Involves(e, kill.PlayerId) && !Involves(e, self))))
             return FightSchema.WonConflict;
         if (kills.Length == 1)
             return edges.Where(edge => edge.TargetId == kills[0].PlayerId && edge.SourceId != self).Any(edge => !Fought(self, edge.SourceId)) ? FightSchema.WonPairwise : FightSchema.InsufficientPair;
