@@ -103,7 +103,7 @@ internal sealed class SpellCatalog
         var entries = new Dictionary<int, SpellInfo>();
         var missing = 0;
         var indirectName = 0;
-        var directDescriptionOnly = 0;
+        var inheritedName = 0;
         foreach (var item in raw)
         {
             var name = item.DirectName;
@@ -117,13 +117,13 @@ internal sealed class SpellCatalog
                 var distinct = children.Select(x => x.DirectName).Where(x => x is not null).Distinct(StringComparer.Ordinal).ToArray();
                 // When two referencing spells carry different names, the spell stays unnamed
                 // rather than picking one.
-                if (distinct.Length == 1) { name = distinct[0]; source = ja.ng.DO(); directDescriptionOnly++; }
+                if (distinct.Length == 1) { name = distinct[0]; source = ja.ng.DO(); inheritedName++; }
             }
             if (name is null) missing++;
             // A later record with the same index overwrites an earlier one.
             entries[item.Index] = new SpellInfo(item.InternalName, name, item.DirectDescription, source);
         }
-        Console.Error.WriteLine($"Spell catalog unresolved: {missing}{ja.ng.DP()}{indirectName}{ja.ng.Dp()}{directDescriptionOnly}{ja.ng.DQ()}{raw.Count - missing - indirectName - directDescriptionOnly}");
+        Console.Error.WriteLine($"Spell catalog unresolved: {missing}{ja.ng.DP()}{indirectName}{ja.ng.Dp()}{inheritedName}{ja.ng.DQ()}{raw.Count - missing - indirectName - inheritedName}");
         return entries;
     }
 
