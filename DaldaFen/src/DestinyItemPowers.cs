@@ -104,8 +104,8 @@ internal sealed class DestinyItemPowerState
         if (!catalog.Available || e.Kind != "response" || localId is null || !long.TryParse(e.P.GetValueOrDefault("ReceiverUserObjectId")?.ToString(), out var receiver) || receiver != localId) return false;
         if (e.Code == 150)
         {
-            var def = Integers(e.P.GetValueOrDefault("BonusIndex"));
-            if (def is not null)
+            var bonuses = Integers(e.P.GetValueOrDefault("BonusIndex"));
+            if (bonuses is not null)
             {
                 var index = Integers(e.P.GetValueOrDefault("BonusIndexPerTree"));
                 var used = Integers(e.P.GetValueOrDefault("UsedPointsPerTree"));
@@ -115,7 +115,7 @@ internal sealed class DestinyItemPowerState
                     // outside 0..maximum are skipped, and BonusIndex nodes then override to their
                     // maximum.
                     levels.Clear(); for (var i = 0; i < index.Length; i++) if (catalog.Maximum(index[i]) is { } maximum && used[i] >= 0 && used[i] <= maximum) levels[index[i]] = used[i];
-                    foreach (var bonus in def) if (catalog.Maximum(bonus) is { } maximum) levels[bonus] = maximum;
+                    foreach (var bonus in bonuses) if (catalog.Maximum(bonus) is { } maximum) levels[bonus] = maximum;
                     HasSnapshot = true; return true;
                 }
             }
