@@ -64,19 +64,19 @@ internal sealed class LocalItemPowerTracker
         // The field that holds the ornament string decides the layout: a string at key 3 or at
         // key 6 puts it at 6, the alternate shape (keys 4, 7 and 11) puts it at 5, and a
         // non-string key 3 rejects the message.
-        int? indexField = message.P.GetValueOrDefault("3") is string || message.P.GetValueOrDefault("6") is string ? 6 :
+        int? ornamentField = message.P.GetValueOrDefault("3") is string || message.P.GetValueOrDefault("6") is string ? 6 :
             message.P.ContainsKey("3") ? null :
             message.P.GetValueOrDefault("4") is IEnumerable current && current is not string &&
             message.P.GetValueOrDefault("7") is IEnumerable order && order is not string &&
             Integer(message.P, "11", out var grantPower) && grantPower >= 0 ? 5 : null;
-        if (indexField == null) return null;
-        var field = indexField.Value;
-        // The index is read from the key after the ornament field, so field 6 reads key 7 and
+        if (ornamentField == null) return null;
+        var field = ornamentField.Value;
+        // The quality is read from the key after the ornament field, so field 6 reads key 7 and
         // field 5 reads key 6; only 1 to 5 is accepted.
-        if (!Integer(message.P, (field + 1).ToString(CultureInfo.InvariantCulture), out var index) || index is < 1 or > 5) return null;
-        long? normalized = Integer(message.P, (field + 2).ToString(CultureInfo.InvariantCulture), out var secondary) && secondary >= 0 ? secondary : null;
+        if (!Integer(message.P, (field + 1).ToString(CultureInfo.InvariantCulture), out var quality) || quality is < 1 or > 5) return null;
+        long? durability = Integer(message.P, (field + 2).ToString(CultureInfo.InvariantCulture), out var rawDurability) && rawDurability >= 0 ? rawDurability : null;
         var ornament = message.P.GetValueOrDefault(field.ToString(CultureInfo.InvariantCulture)) as string ?? "";
-        var observed = new ObservedEquipmentItem(objectId, (int)item, (int)index, ornament, normalized, $"item fields {field} and {field + 1}");
+        var observed = new ObservedEquipmentItem(objectId, (int)item, (int)quality, ornament, durability, $"item fields {field} and {field + 1}");
         // A later message for the same object id replaces the earlier observation.
         itemObjects[objectId] = observed;
         return observed;
